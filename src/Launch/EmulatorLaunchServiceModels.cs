@@ -1,10 +1,6 @@
 #nullable enable
 namespace C64UManager.Core.Launch;
 
-/// <summary>What kind of C64 payload an <see cref="EmulatorLaunchRequest"/> points at. Used to pick
-/// which argument template (disk/prg/crt/tape/sid) a profile falls back to.</summary>
-public enum EmulatorLaunchKind { Disk, Prg, Crt, Tape, Sid }
-
 /// <summary>
 /// Everything the launch service needs to substitute an argument template's <c>{file}</c>,
 /// <c>{dir}</c>, <c>{image}</c> and <c>{entry}</c> tokens.

@@ -7,12 +7,3 @@ public interface IMachineFingerprintProvider
     /// </summary>
     MachineFingerprint Compute();
 }
-
-public record MachineFingerprint(
-    string MacAddress,
-    string VolumeSerial,
-    string CpuId,
-    string HardwareHash,
-    string DeviceName,
-    string Platform,
-    string OsVersion);

@@ -1,6 +1,6 @@
 using System.Collections.Frozen;
 
-namespace C64UManager.Core.Text;
+namespace C64UManager.Core.Disk;
 
 public static partial class Petscii
 {
@@ -56,6 +56,18 @@ public static partial class Petscii
         while (end < bytes.Length && bytes[end] != 0xA0) end++;
         if (end == 0) return string.Empty;
         return ToAscii(bytes[..end]).TrimEnd();
+    }
+
+    /// <summary>
+    /// PETSCII → plain text, the inverse of <see cref="FromAscii"/>: codes 0x20-0x5F are their
+    /// ASCII characters, a shifted space is a space, and every other code becomes '?'.
+    /// </summary>
+    public static string ToAscii(ReadOnlySpan<byte> bytes)
+    {
+        var chars = new char[bytes.Length];
+        for (int i = 0; i < bytes.Length; i++)
+            chars[i] = bytes[i] switch { >= 0x20 and <= 0x5F => (char)bytes[i], 0xA0 => ' ', _ => '?' };
+        return new string(chars);
     }
 
     public static byte[] FromAscii(string? s)

@@ -1,4 +1,4 @@
-using C64UManager.Core.Disk.Petscii;
+using static C64UManager.Core.Disk.Petscii;
 
 namespace C64UManager.Core.Viewing.Documents;
 

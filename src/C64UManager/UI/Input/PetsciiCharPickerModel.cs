@@ -1,4 +1,4 @@
-using C64UManager.Core.Text;
+using C64UManager.Core.Disk;
 using System;
 
 namespace C64UManager.UI.Input;
