@@ -106,7 +106,7 @@ internal static class CbmDirectoryReader
                 // GEOS entries carry a non-zero GEOS file type at offset 24.
                 // REL files use offsets 21–23 for their own metadata, so they're exempt.
                 byte geosType = data[o + 24];   // GEOS only
-                var geos = GeosFileStructure.NotGeos;
+                var geos = GeosFileStructure.None;
                 // Split versus sequential GEOS structure is read from byte 23, which GEOS reuses
                 // as a structure flag.
                 if (geosType != 0 && type != CbmFileType.REL)
@@ -124,10 +124,10 @@ internal static class CbmDirectoryReader
                     SizeBlocks: (int)data[o + 30] | ((int)data[o + 31] << 8),
                     Locked: locked,
                     Closed: closed,
-                    Replacing: replacing,
+                    Replacement: replacing,
                     RelRecordLength: type == CbmFileType.REL ? recordLen : 0,
-                    RelInitialTrack: type == CbmFileType.REL ? recordLo : 0,
-                    RelInitialSector: type == CbmFileType.REL ? recordHi : 0)
+                    RelSideTrack: type == CbmFileType.REL ? recordLo : 0,
+                    RelSideSector: type == CbmFileType.REL ? recordHi : 0)
                 {
                     DirLocation = dirLoc,
                     CurrentIndex = entryIndex,

@@ -171,7 +171,7 @@ public sealed class D80Image : ICbmImage
             bytes,
             firstDirTrack: HeaderTrack,           // T39 holds the directory
             firstDirSector: FirstDirSector,
-            reader: (t, s) => ReadSector(bytes, t, s));
+            readSector: (t, s) => ReadSector(bytes, t, s));
 
     private static int ComputeBlocksFree(byte[] bytes)
     {

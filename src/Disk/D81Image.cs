@@ -152,7 +152,7 @@ public sealed class D81Image : ICbmImage
     {
         return CbmDirectoryReader.ParseDirectory(
             bytes, firstT, firstS,
-            reader: (tt, ss) => ReadSector(bytes, tt, ss));
+            readSector: (tt, ss) => ReadSector(bytes, tt, ss));
     }
 
     public byte[] ReadFile(CbmEntry entry) => CbmFileChain.ReadFile(
@@ -188,7 +188,7 @@ public sealed class D81Image : ICbmImage
             bytes,
             firstDirTrack: DirTrack,
             firstDirSector: FirstDirSector,
-            reader: (t, s) => ReadSector(bytes, t, s));
+            readSector: (t, s) => ReadSector(bytes, t, s));
 
     internal static byte[] ReadSector(byte[] bytes, int track, int sector)
         => CbmSectorIo.ReadSector(bytes, track, sector, TrackCountValue,

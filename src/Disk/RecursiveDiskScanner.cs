@@ -175,7 +175,7 @@ public static class RecursiveDiskScanner
     /// </summary>
     private static ICbmImage? OpenForRead(CbmImageFormat fmt, byte[] bytes) => fmt switch
     {
-        CbmImageFormat.D64 => D64Image.Open(bytes, strict: false),
+        CbmImageFormat.D64 => D64Image.Open(bytes, recover: true),
         CbmImageFormat.D71 => D71Image.Open(bytes),
         CbmImageFormat.D81 => D81Image.Open(bytes),
         CbmImageFormat.D80 => D80Image.Open(bytes),

@@ -271,7 +271,7 @@ public sealed class T64Image
                 Closed: closed,
                 Locked: locked,
                 StartAddress: raw.StartAddress,
-                EndAddress: raw.EndAddress,
+                EndAddressDeclared: raw.EndAddress,
                 OffsetInFile: raw.DataOffset,
                 ActualLength: resolvedLength[raw.Index],
                 Name: name,

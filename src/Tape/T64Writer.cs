@@ -116,7 +116,7 @@ public sealed class T64Writer
         // Copied because the span may point at caller memory that changes after this call.
         var copy = data.ToArray();
         _entries.Add(new PendingEntry(
-            Kind: T64EntryKind.Normal,
+            Kind: T64EntryKind.NormalTapeFile,
             CbmType: 0x82, // 2 = PRG, 0x80 = closed
             Closed: true,
             Locked: false,
@@ -128,12 +128,12 @@ public sealed class T64Writer
         // 0xFFFF wraps in the file.
         var end = loadAddress + copy.Length;
         return new T64Entry(
-            Kind: T64EntryKind.Normal,
+            Kind: T64EntryKind.NormalTapeFile,
             CbmType: CbmFileType.PRG,
             Closed: true,
             Locked: false,
             StartAddress: loadAddress,
-            EndAddress: end,
+            EndAddressDeclared: end,
             OffsetInFile: 0,
             ActualLength: copy.Length,
             Name: System.Text.Encoding.ASCII.GetString(nameBytes).TrimEnd(' ', '\0'),
