@@ -167,8 +167,9 @@ public sealed class D64Image : ICbmImage
     /// </summary>
     private static readonly int[] TrackOffsets = BuildTrackOffsets();
 
+    /// <summary>The track limit is the image's own track count, taken from its validated length.</summary>
     private static byte[] ReadSector(byte[] bytes, int track, int sector)
-        => CbmSectorIo.ReadSector(bytes, track, sector, TrackOffsets.Length - 1, SectorsInTrack, OffsetOf, "D64");
+        => CbmSectorIo.ReadSector(bytes, track, sector, ValidSizes[bytes.Length].TrackCount, SectorsInTrack, OffsetOf, "D64");
 
     private static int SectorsInTrack(int track) => SectorsPerTrack[track];
 

@@ -53,13 +53,17 @@ public static class ImageFormatDetector
         if (head.Length >= 12 && (BinaryFields.StartsWithAscii(head, "C64-TAPE-RAW") || BinaryFields.StartsWithAscii(head, "C16-TAPE-RAW")))
             return CbmImageFormat.Tap;
 
-        if (head.Length >= 14 && (BinaryFields.StartsWithAscii(head, "C64S tape file") || BinaryFields.StartsWithAscii(head, "C64 tape image")))
+        if (head.Length >= 13 && (BinaryFields.StartsWithAscii(head, "C64S tape file") || BinaryFields.StartsWithAscii(head, "C64S tape image file")
+            || BinaryFields.StartsWithAscii(head, "C64 tape image") || BinaryFields.StartsWithAscii(head, "C64 tape file")))
             return CbmImageFormat.T64;
 
         // The byte after "C64File" must be zero, so a longer string that merely starts with it is
         // not taken as a sidecar.
         if (head.Length >= 8 && BinaryFields.StartsWithAscii(head, "C64File") && head[7] == 0)
             return CbmImageFormat.PcSidecar;
+
+        // A .dnp of three tracks has a 40-track D64's size, so the DNP test runs before the D64 one.
+        if (ext == "dnp" && length >= 65536 && length % 65536 == 0 && length <= 16_777_216L) return CbmImageFormat.Dnp;
 
         // Size checks run before the extension, so a correctly sized file is recognised even when
         // misnamed.
@@ -70,9 +74,8 @@ public static class ImageFormatDetector
         if (length is 819200 or 822400) return CbmImageFormat.D81;
         if (length is 533248 or 535331) return CbmImageFormat.D80;
         if (length is 1066496 or 1070662) return CbmImageFormat.D82;
-        // Dnp and Nib sizes are only multiples of a block size, too loose to trust alone, so they
-        // also require the extension.
-        if (ext == "dnp" && length >= 65536 && length % 65536 == 0 && length <= 16_777_216L) return CbmImageFormat.Dnp;
+        // Nib sizes, like Dnp ones, are only multiples of a block size, too loose to trust alone,
+        // so they also require the extension.
         if (ext == "nib" && length >= 286720 && length <= 409600 && length % 8192 == 0) return CbmImageFormat.Nib;
 
         return ext switch
@@ -98,7 +101,7 @@ public static class ImageFormatDetector
         char.IsDigit(ext[1]) && char.IsDigit(ext[2]);
 
     /// <summary>
-    /// Accepts 35 to 42 tracks, each with or without one error byte per sector. Example: 35 tracks
+    /// Accepts 35, 40 or 42 tracks (the layouts D64Image opens), each with or without one error byte per sector. Example: 35 tracks
     /// give 683 sectors, so 174848 or 175531 bytes.
     /// </summary>
     private static bool IsD64Size(long length)
@@ -109,7 +112,7 @@ public static class ImageFormatDetector
             // Sectors per track by zone: 21 for tracks 1-17, 19 for 18-24, 18 for 25-30, 17 from
             // 31 on.
             sectors += track <= 17 ? 21 : track <= 24 ? 19 : track <= 30 ? 18 : 17;
-            if (track >= 35)
+            if (track is 35 or 40 or 42)
             {
                 long expected = sectors * 256L;
                 if (length == expected || length == expected + sectors) return true;
@@ -137,7 +140,7 @@ public static class ImageFormatDetector
     /// </summary>
     public static string DescribeExpectedSize(CbmImageFormat format) => format switch
     {
-        CbmImageFormat.D64 => "174 848 / 196 608 / 205 312 bytes (35–42 tracks, optioneel + error-info)",
+        CbmImageFormat.D64 => "174 848 / 196 608 / 205 312 bytes (35/40/42 tracks, optioneel + error-info)",
         CbmImageFormat.D71 => "349 696 of 351 062 bytes",
         CbmImageFormat.D81 => "819 200 of 822 400 bytes",
         CbmImageFormat.D80 => "533 248 of 535 331 bytes",

@@ -32,10 +32,27 @@ public sealed class TapImage
     public int DataLength { get; }
 
     /// <summary>
-    /// Rough playback duration in seconds, estimated from the pulse-data length at the
-    /// PAL C64 clock rate.
+    /// Rough playback duration in seconds, summed from the pulse data at the PAL C64 clock rate.
+    /// A pulse byte b lasts b × 8 cycles; a zero byte is an overflow: in version 0 a long pulse
+    /// (taken as 256 × 8 cycles), in versions 1 and 2 followed by a 24-bit cycle count.
     /// </summary>
-    public double EstimatedDurationSeconds => DataLength * 8.0 / 985248.0;
+    public double EstimatedDurationSeconds
+    {
+        get
+        {
+            long cycles = 0;
+            int end = HeaderLength + DataLength;
+            for (int i = HeaderLength; i < end; i++)
+            {
+                byte b = _bytes[i];
+                if (b != 0) cycles += b * 8;
+                else if (Version == 0) cycles += 256 * 8;
+                else if (i + 3 < end) { cycles += _bytes[i + 1] | _bytes[i + 2] << 8 | _bytes[i + 3] << 16; i += 3; }
+                else break;
+            }
+            return cycles / 985248.0;
+        }
+    }
 
     private TapImage(byte[] bytes, string signature, TapTargetSystem target, byte version, int dataLength)
     {
