@@ -1,0 +1,104 @@
+using C64UManager.Core.Disk;
+
+namespace C64UManager.Core.Tests.Disk;
+
+/// <summary>The non-D64 readers: D71, D80, D81, D82 and DNP.</summary>
+public class CbmImageTests
+{
+    private sealed record Layout(int Length, Func<int, int> Spt, int HeadT, int HeadS, byte Dos,
+        int NameAt, int IdAt, int BamT, int BamS, int BamAt, byte Free, int DirT, int DirS,
+        Func<byte[], ICbmImage> Open);
+
+    private static int Cbm8050(int t) => t <= 39 ? 29 : t <= 53 ? 27 : t <= 64 ? 25 : 23;
+
+    private static readonly Dictionary<string, Layout> Layouts = new()
+    {
+        ["D71"] = new(349_696, t => TestDisk.D64Sectors(t > 35 ? t - 35 : t), 18, 0, 0x41, 0x90, 0xA2, 18, 0, 4, 5, 18, 1, b => D71Image.Open(b)),
+        ["D80"] = new(533_248, Cbm8050, 39, 0, 0x43, 6, 24, 38, 0, 6, 5, 39, 1, b => D80Image.Open(b)),
+        ["D81"] = new(819_200, _ => 40, 40, 0, 0x44, 4, 22, 40, 1, 16, 5, 40, 3, b => D81Image.Open(b)),
+        ["D82"] = new(1_066_496, t => Cbm8050(t > 77 ? t - 77 : t), 39, 0, 0x43, 6, 24, 38, 0, 6, 5, 39, 1, b => D82Image.Open(b)),
+        ["DNP"] = new(2 * 65_536, _ => 256, 1, 1, 0x48, 4, 22, 1, 1, 32, 0x1F, 1, 34, b => DnpImage.Open(b)),
+    };
+
+    public static TheoryData<string> Formats => new(Layouts.Keys);
+
+    private static TestDisk Build(Layout l)
+    {
+        var d = new TestDisk(l.Length, l.Spt);
+        var head = d.Sector(l.HeadT, l.HeadS);
+        head[0] = (byte)l.DirT; head[1] = (byte)l.DirS; head[2] = l.Dos; head[3] = 0x80;
+        TestDisk.Name("MULTI").CopyTo(head[l.NameAt..]);
+        TestDisk.Name("ZZ", 5).CopyTo(head[l.IdAt..]);
+        d.Sector(l.BamT, l.BamS)[l.BamAt] = l.Free;
+        d.Sector(l.DirT, l.DirS)[1] = 0xFF;
+        return d;
+    }
+
+    [Theory, MemberData(nameof(Formats))]
+    public void Open_ListsDiskAndExtractsFile(string format)
+    {
+        var l = Layouts[format];
+        var d = Build(l);
+        var data = Enumerable.Range(0, 400).Select(i => (byte)(i * 7)).ToArray();
+        d.Entry(l.DirT, l.DirS, 0, 0x82, "PROG", 2, 0, 2);
+        d.File(data, (2, 0), (2, 1));
+
+        var img = l.Open(d.Bytes);
+
+        Assert.Equal("MULTI", img.DiskName);
+        Assert.Equal("ZZ", img.DiskId);
+        Assert.Equal(l.Dos, img.DosVersion);
+        Assert.Equal(5, img.BlocksFree);
+        Assert.Null(img.ErrorMap);
+        var e = Assert.Single(img.Entries);
+        Assert.Equal(("PROG", CbmFileType.PRG, 2), (e.Name, e.Type, e.SizeBlocks));
+        Assert.Equal(data, img.ReadFile(e));
+    }
+
+    [Theory]
+    [InlineData("D71")]
+    [InlineData("D80")]
+    [InlineData("D82")]
+    [InlineData("DNP")]
+    public void WrongHeaderMarker_IsRejected(string format)
+    {
+        var l = Layouts[format];
+        var d = Build(l);
+        var head = d.Sector(l.HeadT, l.HeadS);
+        head[format == "D71" ? 3 : 2] = 0;
+
+        Assert.Throws<InvalidDataException>(() => l.Open(d.Bytes));
+    }
+
+    [Fact]
+    public void D81_ListSubdirectory_ReadsThePartitionDirectory()
+    {
+        var l = Layouts["D81"];
+        var d = Build(l);
+        d.Entry(40, 3, 0, 0x85, "PART", 41, 0, 120);
+        d.Entry(40, 3, 1, 0x82, "ROOT", 0, 0, 0);
+        d.Sector(41, 0)[0] = 41; d.Sector(41, 0)[1] = 3;
+        d.Sector(41, 3)[1] = 0xFF;
+        d.Entry(41, 3, 0, 0x82, "INNER", 42, 0, 1);
+
+        var img = D81Image.Open(d.Bytes);
+
+        Assert.Equal("INNER", Assert.Single(img.ListSubdirectory(img.Entries[0])).Name);
+        Assert.Throws<InvalidOperationException>(() => img.ListSubdirectory(img.Entries[1]));
+    }
+
+    [Fact]
+    public void Dnp_ListSubdirectory_FollowsTheDirHeader()
+    {
+        var l = Layouts["DNP"];
+        var d = Build(l);
+        d.Entry(1, 34, 0, 0x86, "SUBDIR", 2, 0, 1);
+        d.Sector(2, 0)[0] = 2; d.Sector(2, 0)[1] = 1;
+        d.Sector(2, 1)[1] = 0xFF;
+        d.Entry(2, 1, 0, 0x81, "SUB FILE", 2, 2, 1);
+
+        var img = DnpImage.Open(d.Bytes);
+
+        Assert.Equal("SUB FILE", Assert.Single(img.ListSubdirectory(img.Entries[0])).Name);
+    }
+}
