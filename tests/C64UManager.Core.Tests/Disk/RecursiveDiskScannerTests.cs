@@ -49,6 +49,13 @@ public class RecursiveDiskScannerTests
     }
 
     [Fact]
+    public async Task ScanOneAsync_UnknownFormat_IsAnErrorResult()
+    {
+        var r = await RecursiveDiskScanner.ScanOneAsync("notes.zzz", "*", (_, _) => Task.FromResult(new byte[10]));
+        Assert.Equal("Unsupported format: Unknown", r.Error!.Message);
+    }
+
+    [Fact]
     public async Task ScanAsync_MissingRoot_GivesOneError()
     {
         var results = new List<RecursiveDiskScanner.DiskResult>();
