@@ -25,6 +25,8 @@ namespace C64UManager.Core.Licensing
 
         public bool IsSignedIn => HasAccount && IsEmailConfirmed;
 
+        public bool IsEmailConfirmed => _store.Current.EmailConfirmedUtc != null;
+
         public bool HasActiveSession => IsSignedIn;
 
         public bool HasAccount

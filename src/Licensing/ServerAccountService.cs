@@ -132,6 +132,13 @@ public sealed partial class ServerAccountService : IAccountService
     // ── Account existence ───────────────────────────────────────────
     public bool HasAccount => !string.IsNullOrWhiteSpace(_store.Current.Email);
 
+    /// <summary>An account plus a held session: the durable refresh token, which outlives the
+    /// access token's expiry and is dropped on sign-out, a refused refresh or a lost slot.</summary>
+    public bool IsSignedIn => HasAccount && !string.IsNullOrEmpty(_refreshToken);
+
+    /// <summary>The stored confirmation, set by ConfirmEmailAsync and by each RefreshMeAsync.</summary>
+    public bool IsEmailConfirmed => _store.Current.EmailConfirmedUtc is not null;
+
     /// <summary>
     /// Token returned by signup, awaiting confirmation. Cleared once
     /// confirmed. Null when no signup is pending.
@@ -145,9 +152,9 @@ public sealed partial class ServerAccountService : IAccountService
     private AccountState State => new(
         IsSignedIn:        IsSignedIn,
         PaidTier:          PaidTier,
-        TrialStartedAtUtc: _me?.TrialStartedAt ?? _store.Current.TrialStartedUtc,
+        TrialStartedUtc:   _me?.TrialStartedAt ?? _store.Current.TrialStartedUtc,
         TrialDurationDays: _store.Current.TrialDurationDays,
-        LicenseExpiresAtUtc: _me?.ExpiryDate ?? ValidLease()?.ExpiresAtUtc);
+        PaidExpiresAtUtc:  _me?.ExpiryDate ?? ValidLease()?.ExpiresAtUtc);
 
     // ── IAccountService.TrialDaysRemaining ──────────────────────────
     public int TrialDaysRemaining => State.TrialDaysRemaining(DateTime.UtcNow);
@@ -607,7 +614,7 @@ public sealed partial class ServerAccountService : IAccountService
                     Platform:      s.Platform,
                     FirstSeen:     s.FirstSeen,
                     LastSeen:      s.LastSeen,
-                    IsThisDevice:  s.HardwareHash == FingerprintHash))
+                    IsCurrent:     s.HardwareHash == FingerprintHash))
                 .ToList();
             return new DeviceList(resp.MaxDevices, devices);
         }
