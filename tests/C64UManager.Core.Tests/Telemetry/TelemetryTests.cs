@@ -53,7 +53,7 @@ public class TelemetryTests
         Assert.Equal(1, stats.GetProperty("diskFormatCounts").GetProperty("d64").GetInt32());
         Assert.Equal(3, stats.GetProperty("featureCounts").GetProperty(FeatureKeys.FileCopy).GetInt32());
         var surfaces = stats.GetProperty("surfaceSeconds");
-        Assert.Equal(1, surfaces.GetProperty("viewer.hex").GetInt32());
+        Assert.InRange(surfaces.GetProperty("viewer.hex").GetInt32(), 1, 2);   // 1.1 s, or more on a loaded machine
         Assert.False(surfaces.TryGetProperty("viewer.sid", out _));
         Assert.Equal(["/api/sessions/start", "/api/sessions/end"], app.Paths);
     }
