@@ -41,7 +41,7 @@ public sealed class DirArtBrush
     /// canvas; returns null when nothing of it lies on the canvas. <paramref name="readCell"/> is the
     /// caller's accessor (typically <see cref="DirArtCanvas.GetCell"/>).
     /// </summary>
-    public static DirArtBrush Capture(int startRow, int startCol, int endRow, int endCol, Func<int, int, byte> readCell, int rowCount)
+    public static DirArtBrush? Capture(int startRow, int startCol, int endRow, int endCol, Func<int, int, byte> readCell, int rowCount)
     {
         ArgumentNullException.ThrowIfNull(readCell);
         // The corners may be given in any order; they are first ordered and then clipped to rows
