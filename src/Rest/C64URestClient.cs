@@ -257,29 +257,27 @@ public sealed class C64URestClient : IC64URestClient
             return await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }, ct);
 
-    public Task<ConfigItemValue> GetConfigItemSchemaAsync(string category, string item, CancellationToken ct = default)
-        => ExecuteAsync(async () =>
-        {
-            // Reuses the raw fetch so schema parsing stays a pure function of the response text.
-            var raw = await GetConfigItemRawAsync(category, item, ct).ConfigureAwait(false);
-            return ParseConfigItem(category, item, raw);
-        }, ct);
+    public async Task<ConfigItemValue> GetConfigItemSchemaAsync(string category, string item, CancellationToken ct = default)
+    {
+        // Reuses the raw fetch so schema parsing stays a pure function of the response text.
+        var raw = await GetConfigItemRawAsync(category, item, ct).ConfigureAwait(false);
+        return ParseConfigItem(category, item, raw);
+    }
 
-    public Task<IReadOnlyList<ConfigItemValue>> GetConfigCategoryRichAsync(string category, CancellationToken ct = default)
-        => ExecuteAsync<IReadOnlyList<ConfigItemValue>>(async () =>
+    public async Task<IReadOnlyList<ConfigItemValue>> GetConfigCategoryRichAsync(string category, CancellationToken ct = default)
+    {
+        // Two-phase: enumerate names, then fetch each item.
+        var entries = await GetConfigCategoryAsync(category, ct).ConfigureAwait(false);
+        var result = new List<ConfigItemValue>(entries.Count);
+        foreach (var entry in entries)
         {
-            // Two-phase: enumerate names, then fetch each item.
-            var entries = await GetConfigCategoryAsync(category, ct).ConfigureAwait(false);
-            var result = new List<ConfigItemValue>(entries.Count);
-            foreach (var entry in entries)
-            {
-                // Checked between items so a cancel stops before the next request rather than only
-                // inside one.
-                ct.ThrowIfCancellationRequested();
-                result.Add(await GetConfigItemSchemaAsync(category, entry.Key, ct).ConfigureAwait(false));
-            }
-            return result;
-        }, ct);
+            // Checked between items so a cancel stops before the next request rather than only
+            // inside one.
+            ct.ThrowIfCancellationRequested();
+            result.Add(await GetConfigItemSchemaAsync(category, entry.Key, ct).ConfigureAwait(false));
+        }
+        return result;
+    }
 
     public Task SaveConfigsToFlashAsync(CancellationToken ct = default)
         => PutAsync("v1/configs:save_to_flash", null, ct);

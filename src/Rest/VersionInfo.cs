@@ -20,8 +20,8 @@ public sealed record DriveStatus(
     string? Bus,
     string? Drive,
     bool Enabled,
-    string? Image,
-    string? Type);
+    string? ImagePath,
+    string? ImageType);
 
 /// <summary>One config item from <c>GET /v1/configs/{category}/{pattern}</c> as a
 /// key/value pair.</summary>
