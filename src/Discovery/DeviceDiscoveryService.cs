@@ -24,12 +24,14 @@ public static class DeviceDiscoveryService
     /// Scans the local subnet for devices exposing the Ultimate REST API.
     /// </summary>
     /// <param name="cancellationToken">A token to allow cancellation/fast-return.</param>
+    /// <param name="localIp">The local IPv4 address whose /24 is scanned; null finds the machine's
+    /// own LAN address.</param>
     /// <returns>An array of discovered devices.</returns>
-    public static async Task<IReadOnlyList<DiscoveredDevice>> DiscoverAsync(CancellationToken cancellationToken = default)
+    public static async Task<IReadOnlyList<DiscoveredDevice>> DiscoverAsync(CancellationToken cancellationToken = default, string? localIp = null)
     {
         // Without a local IPv4 address there is no subnet to scan, so the result is an empty list
         // rather than an error.
-        var localIp = GetLocalIpAddress();
+        localIp ??= GetLocalIpAddress();
         if (localIp == null)
         {
             return Array.Empty<DiscoveredDevice>();

@@ -48,7 +48,7 @@ public static class BasicStubs
 
         // The link points just past this line's terminating zero: the byte count minus the 2-byte
         // load address and the 2-byte end-of-program link. For a 3-byte name on device 8 that is
-        // 20 bytes, so $0801 + 16 = $0811.
+        // 19 bytes, so $0801 + 15 = $0810.
         int nextLine = 0x0801 + bytes.Count - 4;
         bytes[2] = (byte)(nextLine & 0xFF);
         bytes[3] = (byte)((nextLine >> 8) & 0xFF);
