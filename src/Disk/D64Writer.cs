@@ -185,7 +185,7 @@ public sealed class D64Writer : CbmImageWriterBase
         AllocateSector(DirT, FirstDirS);
     }
 
-    public CbmEntry WriteRelFile(byte[] name, ReadOnlySpan<byte> data, byte recordLength, bool byteExact = false)
+    public override CbmEntry WriteRelFile(byte[] name, ReadOnlySpan<byte> data, byte recordLength, bool byteExact = false)
     {
         if (recordLength < 1 || recordLength > 254)
             throw new CbmConstraintViolationException($"REL record length must be 1-254; got {recordLength}.");

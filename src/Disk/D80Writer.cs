@@ -200,7 +200,7 @@ public sealed class D80Writer : CbmImageWriterBase
         return total;
     }
 
-    protected override (int Track, int Sector, int FreeOffset)? AllocateNewDirSector(
+    protected override (int Track, int Sector, int Slot)? AllocateNewDirSector(
         int prevTrack, int prevSector)
         // D80 native DOS: directory lives entirely on T39.
         => AllocateDirSectorByFreshScan(prevTrack, prevSector);

@@ -41,7 +41,7 @@ public sealed class D82Writer : CbmImageWriterBase
     protected override string FormatName => "8250";
     protected override int DirTrack => headerTrack;
     protected override int FirstDirSector => firstDir;
-    protected override (int track, int sector) HeaderLocation => (headerTrack, headerSector);
+    protected override (int Track, int Sector) HeaderLocation => (headerTrack, headerSector);
     protected override int HeaderNameOffset => D82Image.HeaderDiskName;
     protected override int HeaderIdOffset => D82Image.HeaderDiskId;
 
@@ -123,7 +123,7 @@ public sealed class D82Writer : CbmImageWriterBase
         return new BamPos(bamT, Sec, Base + 1, bamT, Sec, Base);
     }
 
-    protected override (int track, int sector) AllocateNextDataSector(
+    protected override (int Track, int Sector) AllocateNextDataSector(
         int? preferTrack = null, int? lastSector = null)
     {
         // The search moves outward from the directory track one step at a time, trying below
@@ -155,7 +155,7 @@ public sealed class D82Writer : CbmImageWriterBase
         return Free;
     }
 
-    protected override (int track, int sector, int byteOffset)? AllocateNewDirSector(
+    protected override (int Track, int Sector, int Slot)? AllocateNewDirSector(
         int prevTrack, int prevSector) =>
         AllocateDirSectorByFreshScan(prevTrack, prevSector);
 }

@@ -69,7 +69,7 @@ public sealed class DnpWriter : CbmImageWriterBase
     /// <inheritdoc/>
     protected override int FirstDirSector => _firstDirSector;
     /// <inheritdoc/>
-    protected override (int track, int sector) HeaderLocation => (HeaderT, HeaderS);
+    protected override (int Track, int Sector) HeaderLocation => (HeaderT, HeaderS);
     /// <inheritdoc/>
     protected override int HeaderNameOffset => DnpImage.HeaderDiskName; // $04
     /// <inheritdoc/>
@@ -252,7 +252,7 @@ public sealed class DnpWriter : CbmImageWriterBase
 
     /// <summary>Find a free sector on the image, preferring track 2+ (data)
     /// before track 1 (BAM/dir). Marks it as allocated.</summary>
-    protected override (int track, int sector) AllocateNextDataSector(
+    protected override (int Track, int Sector) AllocateNextDataSector(
         int? preferTrack = null, int? lastSector = null)
     {
         // First pass: data tracks 2..N.
@@ -291,7 +291,7 @@ public sealed class DnpWriter : CbmImageWriterBase
 
     /// <summary>Allocate a new directory sector on track 1 (preferred for dir
     /// sectors) or on a higher track if needed.</summary>
-    protected override (int track, int sector, int offset)? AllocateNewDirSector(
+    protected override (int Track, int Sector, int Slot)? AllocateNewDirSector(
         int prevTrack, int prevSector)
     {
         // Prefer track 1 high sectors, keeping the dir list compact.
