@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
+using C64UManager.Core.Disk;
 
 namespace C64UManager.Stubs.DeviceRest;
 
@@ -108,6 +109,8 @@ public sealed class DeviceRestServer
             ("GET", ["configs", var c, var i]) => new JsonObject { [c] = new JsonObject { [i] = Item(c, i).ToJson() } },
             ("PUT", ["configs", var c, var i]) => Item(c, i).Set(Need(q, "value")) ? Ok() : throw new DeviceError(400, "Value not accepted"),
             ("PUT", [("configs:save_to_flash" or "configs:load_from_flash" or "configs:reset_to_default") and var a]) => Flash(a),
+            ("PUT", ["files", .. var p]) when p.Length > 0 && p[^1].EndsWith(":create_d64")
+                => CreateD64(string.Join('/', p)[..^":create_d64".Length], int.Parse(q["tracks"] ?? "35"), q["diskname"]),
             _ => throw new DeviceError(404, "Not found"),
         };
     }
@@ -171,12 +174,32 @@ public sealed class DeviceRestServer
         return Ok();
     }
 
+    /// <summary>Writes a blank D64 (35, 40 or 42 tracks) into an existing folder of the file tree.</summary>
+    private object CreateD64(string devicePath, int tracks, string? diskName)
+    {
+        var file = FilePath(devicePath);
+        if (!Directory.Exists(Path.GetDirectoryName(file))) throw new DeviceError(404, "Folder not found");
+        var name = Petscii.FromAscii(diskName ?? Path.GetFileNameWithoutExtension(file));
+        try
+        {
+            File.WriteAllBytes(file, D64Writer.CreateBlank(tracks, name, Petscii.FromAscii("01")).ToBytes());
+        }
+        catch (CbmConstraintViolationException e)
+        {
+            throw new DeviceError(400, e.Message);
+        }
+        return Ok();
+    }
+
     private byte[] ReadFile(string devicePath)
     {
-        var file = Path.GetFullPath(Path.Combine(_root, devicePath.Replace('\\', '/').TrimStart('/')));
+        var file = FilePath(devicePath);
         if (!File.Exists(file)) throw new DeviceError(404, "File not found");
         return File.ReadAllBytes(file);
     }
+
+    private string FilePath(string devicePath)
+        => Path.GetFullPath(Path.Combine(_root, devicePath.Replace('\\', '/').TrimStart('/')));
 
     private static string Need(System.Collections.Specialized.NameValueCollection q, string name)
         => q[name] ?? throw new DeviceError(400, $"Missing parameter {name}");

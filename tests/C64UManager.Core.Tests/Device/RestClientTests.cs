@@ -1,3 +1,4 @@
+using C64UManager.Core.Disk;
 using C64UManager.Core.Rest;
 using C64UManager.Core.Settings;
 using C64UManager.Core.Telemetry;
@@ -7,15 +8,18 @@ namespace C64UManager.Core.Tests.Device;
 public class RestClientTests
 {
     [Fact]
-    public async Task InfoAndDrives_MountShowsTheImageAndEjectClearsIt()
+    public async Task InfoAndDrives_CreatedDiskMountsAndEjectClearsIt()
     {
         using var device = StandIn.DeviceRest();
         Directory.CreateDirectory(Path.Combine(device.Root, "Games"));
-        File.WriteAllBytes(Path.Combine(device.Root, "Games", "disk one.d64"), new byte[174848]);
         var rest = StandIn.RestClient(device.Settings());
 
         Assert.False(string.IsNullOrEmpty((await rest.GetVersionAsync()).Version));
         Assert.Contains("Ultimate", (await rest.GetInfoAsync()).Product);
+
+        await rest.CreateD64Async("Games\\disk one.d64", diskName: "DISK ONE");
+        var disk = D64Image.Open(File.ReadAllBytes(Path.Combine(device.Root, "Games", "disk one.d64")));
+        Assert.Equal(("DISK ONE", 664), (Petscii.ToAscii(disk.DiskNameBytes).TrimEnd(), disk.BlocksFree));
 
         await rest.MountAsync("b", "/Games/disk one.d64", DiskType.D64, MountMode.ReadOnly);
         var b = Assert.Single(await rest.GetDrivesAsync(), d => d.Drive == "b");
@@ -111,11 +115,11 @@ public class RestClientTests
     }
 }
 
-/// <summary>Runs alone, since the counters are process-wide.</summary>
-[CollectionDefinition(nameof(SessionCountersCollection), DisableParallelization = true)]
-public class SessionCountersCollection;
+/// <summary>Runs alone: the counters are process-wide, and discovery's timeouts are short.</summary>
+[CollectionDefinition(nameof(RunsAlone), DisableParallelization = true)]
+public class RunsAlone;
 
-[Collection(nameof(SessionCountersCollection))]
+[Collection(nameof(RunsAlone))]
 public class RestClientCountingTests
 {
     [Fact]
