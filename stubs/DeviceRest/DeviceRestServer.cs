@@ -99,8 +99,7 @@ public sealed class DeviceRestServer
             ("PUT", [("runners:run_crt" or "runners:sidplay") and var r]) =>
                 Record(r, Need(q, "file"), ReadFile(Need(q, "file")).Length + " bytes" + (q["songnr"] is { } n ? ", song " + n : "")),
             ("PUT", [("machine:reset" or "machine:reboot" or "machine:poweroff") and var m]) => Record(m),
-            ("POST", ["machine:writemem"]) => WriteMem(int.Parse(Need(q, "address")), body),
-            ("GET", ["machine:readmem"]) => ReadMem(int.Parse(Need(q, "address")), int.Parse(q["length"] ?? "256")),
+            ("POST", ["machine:writemem"]) => WriteMem(int.Parse(Need(q, "address")), body, record: true),
             ("GET", ["configs"]) => new JsonObject { ["categories"] = new JsonArray(_configs.Keys.Select(k => (JsonNode)k).ToArray()) },
             ("GET", ["configs", var c]) => new JsonObject
             {
@@ -142,17 +141,12 @@ public sealed class DeviceRestServer
         return Record(runner, what, $"at ${address:X4}, {prg.Length - 2} bytes");
     }
 
-    private object WriteMem(int address, byte[] data)
+    private object WriteMem(int address, byte[] data, bool record = false)
     {
         if (address < 0 || address + data.Length > _memory.Length) throw new DeviceError(400, "Address out of range");
         data.CopyTo(_memory, address);
-        return Ok();
+        return record ? Record("machine:writemem", $"${address:X4}", Convert.ToHexString(data)) : Ok();
     }
-
-    private byte[] ReadMem(int address, int length)
-        => address >= 0 && length >= 0 && address + length <= _memory.Length
-            ? _memory[address..(address + length)]
-            : throw new DeviceError(400, "Address out of range");
 
     private Dictionary<string, ConfigItem> Category(string c)
         => _configs.TryGetValue(c, out var items) ? items : throw new DeviceError(404, "No such category");

@@ -2,7 +2,6 @@ using C64UManager.Core.Discovery;
 
 namespace C64UManager.Core.Tests.Device;
 
-[Collection(nameof(RunsAlone))]
 public class DiscoveryTests
 {
     [Fact]

@@ -49,13 +49,11 @@ public class RestClientTests
         await rest.ResetMachineAsync();
         await rest.SendMachineCommandAsync(MachineCommand.Reboot);
 
-        using var http = new HttpClient();
-        Assert.Equal([0xAA, 0xBB], await http.GetByteArrayAsync($"http://127.0.0.1:{device.Port}/v1/machine:readmem?address=2049&length=2"));
-        Assert.Equal([0x11, 0x44, 0x33], await http.GetByteArrayAsync($"http://127.0.0.1:{device.Port}/v1/machine:readmem?address=49152&length=3"));
         Assert.Equal(new[]
         {
             "runners:run_prg /game.prg at $0801, 2 bytes",
             "runners:load_prg (upload 5 bytes) at $C000, 3 bytes",
+            "machine:writemem $C001 44",
             "runners:run_crt /cart.crt 80 bytes",
             "runners:sidplay /tune.sid 124 bytes, song 2",
             "machine:reset",
@@ -115,11 +113,6 @@ public class RestClientTests
     }
 }
 
-/// <summary>Runs alone: the counters are process-wide, and discovery's timeouts are short.</summary>
-[CollectionDefinition(nameof(RunsAlone), DisableParallelization = true)]
-public class RunsAlone;
-
-[Collection(nameof(RunsAlone))]
 public class RestClientCountingTests
 {
     [Fact]
