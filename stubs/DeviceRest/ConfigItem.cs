@@ -1,4 +1,4 @@
-// Stand-in for the C64 Ultimate device's REST API: one config item of the stand-in device. Not the device.
+// Stand-in for the device's REST API: one config item of the stand-in device. Not the device.
 using System.Text.Json.Nodes;
 
 namespace C64UManager.Stubs.DeviceRest;

@@ -1,4 +1,4 @@
-// Stand-in for the C64 Ultimate device's REST API (v1): the server behind Program.cs. Not the device.
+// Stand-in for the device's REST API (v1): the server behind Program.cs. Not the device.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -83,7 +83,7 @@ public sealed class DeviceRestServer
             ("GET", ["version"]) => new JsonObject { ["version"] = "0.1", ["errors"] = new JsonArray() },
             ("GET", ["info"]) => new JsonObject
             {
-                ["product"] = "Ultimate 64 (stand-in)", ["firmware_version"] = "3.12",
+                ["product"] = "Ultimate (stand-in)", ["firmware_version"] = "3.12",
                 ["fpga_version"] = "121", ["core_version"] = "1.45", ["hostname"] = "c64u-stand-in",
                 ["unique_id"] = _uniqueId, ["errors"] = new JsonArray(),
             },

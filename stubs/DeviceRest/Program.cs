@@ -1,9 +1,9 @@
-// Stand-in for the C64 Ultimate device's REST API (v1), for tests and local runs: not the device.
+// Stand-in for the device's REST API (v1), for tests and local runs: not the device.
 // It answers every endpoint that C64URestClient calls, on 127.0.0.1 only, keeping a 64 KB memory,
 // drives a and b, config items with a flash copy, and a file tree (the folder the FTP server
 // serves). Each runner and machine command is written to stdout as one line, so a caller can see
 // what was run.
-//   dotnet DeviceRest.dll [--port 80] [--root FOLDER] [--password PW]
+//   dotnet run --project stubs/DeviceRest -- [--port 80] [--root FOLDER] [--password PW]
 using C64UManager.Stubs.DeviceRest;
 
 var port = 80;
