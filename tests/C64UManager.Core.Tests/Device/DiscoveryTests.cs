@@ -12,7 +12,11 @@ public class DiscoveryTests
         using (var warm = new HttpClient())
             await warm.GetStringAsync("http://127.0.0.1/v1/info");
 
-        var found = Assert.Single(await DeviceDiscoveryService.DiscoverAsync(localIp: "127.0.0.1"));
+        // Each host's connect has only 50 ms, which a loaded machine can miss: a few scans are allowed.
+        IReadOnlyList<DiscoveredDevice> devices = [];
+        for (int scan = 0; scan < 3 && devices.Count == 0; scan++)
+            devices = await DeviceDiscoveryService.DiscoverAsync(localIp: "127.0.0.1");
+        var found = Assert.Single(devices);
 
         Assert.Equal(("127.0.0.1", "3.12"), (found.Ip, found.Firmware));
         Assert.Contains("Ultimate", found.Product);

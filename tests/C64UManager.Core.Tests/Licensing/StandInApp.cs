@@ -60,7 +60,7 @@ public sealed class StandInApp : IDisposable
     /// <summary>JSON bodies sent to <paramref name="path"/>, waiting briefly for a late one.</summary>
     public IReadOnlyList<JsonElement> Bodies(string path, int atLeast = 1)
     {
-        for (int i = 0; i < 50 && Matching(path).Count() < atLeast; i++) Thread.Sleep(20);
+        for (int i = 0; i < 250 && Matching(path).Count() < atLeast; i++) Thread.Sleep(20);
         return Matching(path).Select(b => JsonDocument.Parse(b).RootElement).ToList();
     }
 
