@@ -83,9 +83,11 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
     private void SetSectorFree(int track, int sector, bool free)
     {
         if (LocateBam(track) is not { } pos) return;
-        if (IsSectorFree(track, sector) == free) return;
         var bitmap = ReadSector(pos.BitmapTrack, pos.BitmapSector);
-        bitmap[pos.BitmapOffset + sector / 8] ^= (byte)(1 << (sector % 8));
+        int index = pos.BitmapOffset + sector / 8;
+        byte bit = (byte)(1 << (sector % 8));
+        if (((bitmap[index] & bit) != 0) == free) return;
+        bitmap[index] ^= bit;
         WriteSector(pos.BitmapTrack, pos.BitmapSector, bitmap);
         if (!pos.HasCounter) return;
         var counter = ReadSector(pos.CounterTrack, pos.CounterSector);
