@@ -52,12 +52,14 @@ public sealed class ConfigItem
     }
 
     /// <summary>The current value as it appears in a category listing: a number for ranged items.</summary>
-    public JsonNode? CurrentJson() => Min is not null ? JsonValue.Create(long.Parse(Current)) : JsonValue.Create(Current);
+    public JsonNode? CurrentJson() => AsJson(Current);
+
+    private JsonNode? AsJson(string value) => Min is not null ? JsonValue.Create(long.Parse(value)) : JsonValue.Create(value);
 
     /// <summary>The item's full description, as a single-item read returns it.</summary>
     public JsonObject ToJson()
     {
-        var o = new JsonObject { ["current"] = CurrentJson(), ["default"] = Min is not null ? JsonValue.Create(long.Parse(Default)) : Default };
+        var o = new JsonObject { ["current"] = CurrentJson(), ["default"] = AsJson(Default) };
         if (Values is not null) o["values"] = new JsonArray(Values.Select(v => (JsonNode)v).ToArray());
         if (Presets is not null) o["presets"] = new JsonArray(Presets.Select(v => (JsonNode)v).ToArray());
         if (Min is not null)
