@@ -53,6 +53,9 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
     protected abstract int CountFreeDataBlocks();
     protected abstract (int Track, int Sector, int Slot)? AllocateNewDirSector(int prevTrack, int prevSector);
 
+    /// <summary>Whether a BAM byte holds its lowest sector in bit 7 (DNP); otherwise in bit 0.</summary>
+    protected virtual bool BamLowestSectorInBit7 => false;
+
     /// <summary>Called on each new directory entry before its sector is written; no-op by default.</summary>
     protected virtual void OnNewDirEntry(byte[] dirSector, int slotOffset) { }
 
@@ -72,8 +75,11 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
     {
         if (LocateBam(track) is not { } pos) return false;
         var bitmap = ReadSector(pos.BitmapTrack, pos.BitmapSector);
-        return (bitmap[pos.BitmapOffset + sector / 8] & (1 << (sector % 8))) != 0;
+        return (bitmap[pos.BitmapOffset + sector / 8] & SectorBit(sector)) != 0;
     }
+
+    private byte SectorBit(int sector) =>
+        (byte)(BamLowestSectorInBit7 ? 0x80 >> (sector % 8) : 1 << (sector % 8));
 
     protected void AllocateSector(int track, int sector) => SetSectorFree(track, sector, false);
 
@@ -85,7 +91,7 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
         if (LocateBam(track) is not { } pos) return;
         var bitmap = ReadSector(pos.BitmapTrack, pos.BitmapSector);
         int index = pos.BitmapOffset + sector / 8;
-        byte bit = (byte)(1 << (sector % 8));
+        byte bit = SectorBit(sector);
         if (((bitmap[index] & bit) != 0) == free) return;
         bitmap[index] ^= bit;
         WriteSector(pos.BitmapTrack, pos.BitmapSector, bitmap);
@@ -98,15 +104,16 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
     /// <summary>
     /// Writes an all-free BAM entry at <paramref name="offset"/>: the free count (when
     /// <paramref name="withCount"/>) followed by <paramref name="bitmapBytes"/> bitmap bytes with
-    /// one set bit per sector, sector 0 in bit 0 of the first byte.
+    /// one set bit per sector, sector 0 in bit 0 (bit 7 where <see cref="BamLowestSectorInBit7"/>)
+    /// of the first byte.
     /// </summary>
-    protected static void WriteFreeBamEntry(byte[] bam, int offset, int sectors, int bitmapBytes = 4, bool withCount = true)
+    protected void WriteFreeBamEntry(byte[] bam, int offset, int sectors, int bitmapBytes = 4, bool withCount = true)
     {
         if (withCount) bam[offset++] = (byte)sectors;
         for (int i = 0; i < bitmapBytes; i++)
         {
             int bits = Math.Clamp(sectors - i * 8, 0, 8);
-            bam[offset + i] = (byte)((1 << bits) - 1);
+            bam[offset + i] = (byte)(BamLowestSectorInBit7 ? 0xFF00 >> bits : (1 << bits) - 1);
         }
     }
 

@@ -23,9 +23,11 @@ internal static class CbmSubdirectoryWriter
     /// Creates a sub-directory in the directory starting at the parent location: a header sector
     /// (filled in by <paramref name="buildHeader"/> from the canonical name) linked to one empty
     /// directory sector, and a closed entry of <paramref name="dirType"/> counting both blocks.
+    /// The header's $20-$26 hold its own T/S, <paramref name="parentHeader"/>, and the T/S and
+    /// byte offset of its entry (its file-type byte) in the parent directory.
     /// </summary>
     public static CbmEntry MakeSubdirectory(
-        ICbmDiskGeometry geometry, int parentDirT, int parentDirS, byte[] name,
+        ICbmDiskGeometry geometry, int parentDirT, int parentDirS, (int Track, int Sector) parentHeader, byte[] name,
         CbmFileType dirType, string label, Action<byte[], byte[]> buildHeader)
     {
         var canonName = CbmFormatConstraints.CanonicaliseFileName(name);
@@ -45,6 +47,13 @@ internal static class CbmSubdirectoryWriter
         header[0] = (byte)ft;
         header[1] = (byte)fs;
         buildHeader(header, canonName);
+        header[0x20] = (byte)ht;
+        header[0x21] = (byte)hs;
+        header[0x22] = (byte)parentHeader.Track;
+        header[0x23] = (byte)parentHeader.Sector;
+        header[0x24] = (byte)dt;
+        header[0x25] = (byte)ds;
+        header[0x26] = (byte)(de * DirEntrySize + 2);
         geometry.WriteSector(ht, hs, header);
 
         var firstDir = new byte[256];

@@ -7,9 +7,9 @@ namespace C64UManager.Core.Disk;
 /// but with DNP's extended geometry.
 ///
 /// Geometry:
-///   * 1..256 tracks.
+///   * 1..255 tracks (a track number is one byte).
 ///   * 256 sectors per track (uniform; no zoned geometry).
-///   * 65 536 bytes per track → max image size 16 MB.
+///   * 65 536 bytes per track → max image size 255 × 64 KB.
 ///
 /// Disk header (at T1 S1):
 ///   * Byte $00 / $01 — link to first directory sector.
@@ -17,10 +17,14 @@ namespace C64UManager.Core.Disk;
 ///   * Bytes $03 — unused.
 ///   * Bytes $04..$13 — disk name (16, PETSCII).
 ///   * Bytes $16.. — disk ID (PETSCII).
+///   * Bytes $20..$26 — this header's own T/S, the parent directory's header T/S
+///     (0/0 for the root), and the T/S and byte offset of this directory's entry
+///     in its parent (0/0/0 for the root).
 ///
-/// BAM (32 bytes per track, one bit per sector, 1 = free):
-///   * Starts at byte $20 of the header sector, which holds tracks 1..7.
-///   * Further tracks continue through the following sectors of track 1.
+/// BAM (32 bytes per track, one bit per sector, 1 = free, lowest sector in bit 7):
+///   * Starts at T1 S2, whose bytes $00..$1F are the BAM's own header; the bitmap
+///     of track t starts 32·t bytes into T1 S2 (track 1 at $20, track 8 at T1 S3).
+///   * 255 tracks fill T1 S2..S33.
 ///
 /// Directory:
 ///   * Standard 8‑entries‑per‑sector layout. The first directory sector is
@@ -38,15 +42,17 @@ public sealed class DnpImage : ICbmImage
 
     /// <summary>Minimum / maximum allocatable tracks.</summary>
     public const int MinTracks = 1;
-    public const int MaxTracks = 256;
+    public const int MaxTracks = 255;
 
     /// <summary>Track containing the disk header.</summary>
     public const int HeaderTrack = 1;
     /// <summary>Sector of the disk header (always S1).</summary>
     public const int HeaderSector = 1;
 
-    /// <summary>Byte offset within the header where the BAM bitmap begins.</summary>
-    public const int BamStartOffsetInHeader = 32;
+    /// <summary>First BAM sector on track 1 (T1 S2).</summary>
+    public const int BamSector = 2;
+    /// <summary>Byte offset within the first BAM sector where track 1's bitmap begins.</summary>
+    public const int BamStartOffset = 32;
     /// <summary>Bytes per BAM bitmap (one bit per sector, 256 sectors per track).</summary>
     public const int BamBytesPerTrack = 32;
 
@@ -100,7 +106,7 @@ public sealed class DnpImage : ICbmImage
     public static DnpImage Open(byte[] bytes)
     {
         // The track count comes only from the file length; a length that is not a whole number of
-        // 65 536-byte tracks in 1..256 is rejected before any sector is read.
+        // 65 536-byte tracks in 1..255 is rejected before any sector is read.
         int trackCount = ProbeSize(bytes.Length);
 
         byte[] hdr = ReadSector(bytes, HeaderTrack, HeaderSector);
@@ -132,8 +138,7 @@ public sealed class DnpImage : ICbmImage
     /// Throws <see cref="InvalidDataException"/> if not.</summary>
     public static int ProbeSize(int length)
     {
-        // The upper bound keeps the track count at 256 or less; a 256-track image is 16 777 216
-        // bytes, which still fits in an int.
+        // The upper bound keeps the track count at 255 or less, as a link holds a one-byte track.
         if (length < BytesPerTrack ||
             length > MaxTracks * BytesPerTrack ||
             (length % BytesPerTrack != 0))
@@ -213,20 +218,20 @@ public sealed class DnpImage : ICbmImage
     }
 
     // Resolves a linear BAM byte index to a raw image offset. The bitmap starts at
-    // byte $20 of T1 S1 and continues through the following sectors of track 1.
+    // byte $20 of T1 S2 and continues through the following sectors of track 1.
     private static int ResolveBamByteOffset(byte[] bytes, int bitmapByteIndex)
     {
         if (bitmapByteIndex < 0)
             throw new InvalidDataException(
                 $"DNP BAM byte index {bitmapByteIndex} is negative.");
 
-        // The bitmap starts $20 into T1 S1, so index 224 lands at linear 256, which is S2 offset
-        // 0: after the header only the first 7 tracks fit in S1.
-        int linear = BamStartOffsetInHeader + bitmapByteIndex;
-        int sectorIdxFromHeader = linear / SectorsPerTrack;
+        // The bitmap starts $20 into T1 S2, so index 224 lands at linear 256, which is S3 offset
+        // 0: after the BAM's own header only the first 7 tracks fit in S2.
+        int linear = BamStartOffset + bitmapByteIndex;
+        int sectorIdxFromBam = linear / SectorsPerTrack;
         int inSectorOffset = linear % SectorsPerTrack;
-        int sector = HeaderSector + sectorIdxFromHeader;
-        // The whole bitmap must stay on track 1; at most 256 tracks × 32 = 8 192 bytes plus 32
+        int sector = BamSector + sectorIdxFromBam;
+        // The whole bitmap must stay on track 1; at most 255 tracks × 32 = 8 160 bytes plus 32
         // reach S33, far below this limit.
         if (sector >= SectorsPerTrack)
             throw new InvalidDataException(
@@ -251,17 +256,13 @@ public sealed class DnpImage : ICbmImage
                 $"DNP {context}: first directory sector {sector} out of range (0..{SectorsPerTrack - 1}).");
     }
 
-    /// <summary>How many sectors the BAM area occupies, start of T1 S1.</summary>
+    /// <summary>How many sectors the header and BAM area occupy, start of T1 S1.</summary>
     internal static int BamSectorCount(int trackCount)
     {
-        int totalBamBytes = trackCount * BamBytesPerTrack;
-        // Up to 224 bytes, i.e. 7 tracks, fit after offset $20 of the header sector.
-        if (totalBamBytes <= SectorsPerTrack - BamStartOffsetInHeader)
-            return 1;
-        int overflow = totalBamBytes - (SectorsPerTrack - BamStartOffsetInHeader);
-        // Extra bytes round up to whole sectors; 256 tracks need 8 192 bytes, overflow 7 968,
-        // giving 1 + 32 = 33 sectors (S1..S33).
-        return 1 + (overflow + SectorsPerTrack - 1) / SectorsPerTrack;
+        // The header sector, then the BAM's own 32 bytes and the bitmaps from T1 S2, rounded up to
+        // whole sectors; 255 tracks need 8 192 bytes, giving 1 + 32 = 33 sectors (S1..S33).
+        int totalBamBytes = BamStartOffset + trackCount * BamBytesPerTrack;
+        return 1 + (totalBamBytes + SectorsPerTrack - 1) / SectorsPerTrack;
     }
 
     internal static int OffsetOf(int track, int sector)

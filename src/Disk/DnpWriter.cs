@@ -28,7 +28,7 @@ public sealed class DnpWriter : CbmImageWriterBase
     }
 
     /// <summary>Create an empty (already formatted) DNP of the given track count.</summary>
-    /// <param name="trackCount">Number of tracks (1..256).</param>
+    /// <param name="trackCount">Number of tracks (1..255).</param>
     /// <param name="diskName">Disk name (≤16 chars, PETSCII).</param>
     /// <param name="diskId">Disk ID (two chars).</param>
     public static DnpWriter CreateBlank(int trackCount, ReadOnlySpan<byte> diskName, ReadOnlySpan<byte> diskId)
@@ -40,7 +40,7 @@ public sealed class DnpWriter : CbmImageWriterBase
         // reads it back from the header.
         var bytes = new byte[trackCount * DnpImage.BytesPerTrack];
         bytes[DnpImage.OffsetOf(HeaderT, HeaderS)] = 1;                        // link[0]
-        // The first directory sector follows the header/BAM area; with 256 tracks that is S34.
+        // The first directory sector follows the header/BAM area; with 255 tracks that is S34.
         bytes[DnpImage.OffsetOf(HeaderT, HeaderS) + 1] = (byte)(DnpImage.BamSectorCount(trackCount) + 1);
         var writer = new DnpWriter(bytes);
         writer.Format(diskName.ToArray(), diskId.ToArray());
@@ -74,6 +74,8 @@ public sealed class DnpWriter : CbmImageWriterBase
     protected override int HeaderNameOffset => DnpImage.HeaderDiskName; // $04
     /// <inheritdoc/>
     protected override int HeaderIdOffset => DnpImage.HeaderDiskId; // $16
+    /// <inheritdoc/>
+    protected override bool BamLowestSectorInBit7 => true;
 
     // ------------------------------------------------------------------
     // Format — initialise BAM + first directory sector
@@ -89,7 +91,7 @@ public sealed class DnpWriter : CbmImageWriterBase
         Array.Clear(Bytes, 0, Bytes.Length);
 
         // N = position of first directory sector on track 1: one past the end
-        // of the header/BAM area (S1..N-1), dir sector at N.
+        // of the header/BAM area (header S1, BAM S2..N-1), dir sector at N.
         int bamSectors = DnpImage.BamSectorCount(_trackCount);
         _firstDirSector = bamSectors + 1;
         // BamSectorCount is at most 33, so this check guards the arithmetic rather than any
@@ -115,12 +117,20 @@ public sealed class DnpWriter : CbmImageWriterBase
         // format's fixed bytes.
         WriteNameIdBlock(header, DnpImage.HeaderDiskName, DnpImage.HeaderDiskId, canonName, canonId, 0x31, 0x48);
         header[31] = 0;
-
-        var existing = DnpImage.ReadSector(Bytes, HeaderT, HeaderS);
-        // Bytes from $20 onward are copied from the image so the header rewrite keeps the BAM bits
-        // just written into this sector.
-        for (int i = DnpImage.BamStartOffsetInHeader; i < Sectors; i++) header[i] = existing[i];
+        // $20-$26: the header's own T/S; the parent header and the entry in it stay 0/0 and 0/0/0.
+        header[0x20] = (byte)HeaderT;
+        header[0x21] = (byte)HeaderS;
         WriteSector(HeaderT, HeaderS, header);
+
+        // The BAM's own header in T1 S2: 'H', its complement, the ID, $C0 and the last track.
+        var bam = ReadSector(HeaderT, DnpImage.BamSector);
+        bam[2] = (byte)'H';
+        bam[3] = 0xB7;
+        bam[4] = canonId[0];
+        bam[5] = canonId[1];
+        bam[6] = 0xC0;
+        bam[8] = (byte)_trackCount;
+        WriteSector(HeaderT, DnpImage.BamSector, bam);
 
         // First directory sector.
         var dir = new byte[Sectors];
@@ -138,7 +148,7 @@ public sealed class DnpWriter : CbmImageWriterBase
     /// <summary>Add a sub‑directory entry in the root directory.</summary>
     public CbmEntry MakeSubdirectory(byte[] name)
     {
-        return MakeSubdirectoryCore(HeaderT, _firstDirSector, name);
+        return MakeSubdirectoryCore(HeaderT, _firstDirSector, (HeaderT, HeaderS), name);
     }
 
     /// <summary>Delete a sub‑directory entry; optionally clears it recursively.</summary>
@@ -194,7 +204,7 @@ public sealed class DnpWriter : CbmImageWriterBase
     public CbmEntry MakeSubdirectory(CbmEntry parent, byte[] name)
     {
         var (startTrack, startSector) = GetSubdirChainStart(parent);
-        return MakeSubdirectoryCore(startTrack, startSector, name);
+        return MakeSubdirectoryCore(startTrack, startSector, (parent.StartTrack, parent.StartSector), name);
     }
 
     /// <summary>Remove a sub‑directory inside <paramref name="parent"/>.</summary>
@@ -206,11 +216,11 @@ public sealed class DnpWriter : CbmImageWriterBase
 
     // ----- shared sub-dir create / remove -------------------------------
 
-    private CbmEntry MakeSubdirectoryCore(int parentDirT, int parentDirS,
+    private CbmEntry MakeSubdirectoryCore(int parentDirT, int parentDirS, (int Track, int Sector) parentHeader,
         byte[] name)
     {
         return CbmSubdirectoryWriter.MakeSubdirectory(
-            this, parentDirT, parentDirS, name, CbmFileType.DIR, "sub-directory",
+            this, parentDirT, parentDirS, parentHeader, name, CbmFileType.DIR, "sub-directory",
             BuildSubdirHeader);
     }
 
@@ -244,9 +254,9 @@ public sealed class DnpWriter : CbmImageWriterBase
 
     private protected override BamPos? LocateBam(int track)
     {
-        // Same mapping as ResolveBamByteOffset: track 8 gives byte offset 256, i.e. S2 offset 0.
-        int byteOffset = DnpImage.BamStartOffsetInHeader + (track - 1) * DnpImage.BamBytesPerTrack;
-        int sector = HeaderS + byteOffset / Sectors;
+        // Same mapping as ResolveBamByteOffset: track 8 gives byte offset 256, i.e. S3 offset 0.
+        int byteOffset = DnpImage.BamStartOffset + (track - 1) * DnpImage.BamBytesPerTrack;
+        int sector = DnpImage.BamSector + byteOffset / Sectors;
         return new BamPos(HeaderT, sector, byteOffset % Sectors, 0, 0, 0);
     }
 

@@ -63,7 +63,7 @@ public static class ImageFormatDetector
             return CbmImageFormat.PcSidecar;
 
         // A .dnp of three tracks has a 40-track D64's size, so the DNP test runs before the D64 one.
-        if (ext == "dnp" && length >= 65536 && length % 65536 == 0 && length <= 16_777_216L) return CbmImageFormat.Dnp;
+        if (ext == "dnp" && length >= 65536 && length % 65536 == 0 && length <= 16_711_680L) return CbmImageFormat.Dnp;
 
         // Size checks run before the extension, so a correctly sized file is recognised even when
         // misnamed.
@@ -131,7 +131,7 @@ public static class ImageFormatDetector
         CbmImageFormat.D81 => length is 819200 or 822400,
         CbmImageFormat.D80 => length is 533248 or 535331,
         CbmImageFormat.D82 => length is 1066496 or 1070662,
-        CbmImageFormat.Dnp => length >= 65536 && length % 65536 == 0 && length <= 16_777_216L,
+        CbmImageFormat.Dnp => length >= 65536 && length % 65536 == 0 && length <= 16_711_680L,
         _ => true,
     };
 
@@ -145,7 +145,7 @@ public static class ImageFormatDetector
         CbmImageFormat.D81 => "819 200 of 822 400 bytes",
         CbmImageFormat.D80 => "533 248 of 535 331 bytes",
         CbmImageFormat.D82 => "1 066 496 of 1 070 662 bytes",
-        CbmImageFormat.Dnp => "veelvoud van 65 536 bytes (1 t/m 256 tracks)",
+        CbmImageFormat.Dnp => "veelvoud van 65 536 bytes (1 t/m 255 tracks)",
         _ => "n.v.t.",
     };
 

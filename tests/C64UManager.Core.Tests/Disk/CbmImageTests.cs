@@ -17,7 +17,7 @@ public class CbmImageTests
         ["D80"] = new(533_248, Cbm8050, 39, 0, 0x43, 6, 24, 38, 0, 6, 5, 39, 1, b => D80Image.Open(b)),
         ["D81"] = new(819_200, _ => 40, 40, 0, 0x44, 4, 22, 40, 1, 16, 5, 40, 3, b => D81Image.Open(b)),
         ["D82"] = new(1_066_496, t => Cbm8050(t > 77 ? t - 77 : t), 39, 0, 0x43, 6, 24, 38, 0, 6, 5, 39, 1, b => D82Image.Open(b)),
-        ["DNP"] = new(2 * 65_536, _ => 256, 1, 1, 0x48, 4, 22, 1, 1, 32, 0x1F, 1, 34, b => DnpImage.Open(b)),
+        ["DNP"] = new(2 * 65_536, _ => 256, 1, 1, 0x48, 4, 22, 1, 2, 32, 0x1F, 1, 34, b => DnpImage.Open(b)),
     };
 
     public static TheoryData<string> Formats => new(Layouts.Keys);
@@ -100,5 +100,50 @@ public class CbmImageTests
         var img = DnpImage.Open(d.Bytes);
 
         Assert.Equal("SUB FILE", Assert.Single(img.ListSubdirectory(img.Entries[0])).Name);
+    }
+
+    // CMD native layout: header 1/1, BAM from 1/2 (track t's bitmap 32·t bytes in, lowest sector
+    // in bit 7), root directory 1/34. Used: 1/0..1/34 and 2/0..2/5.
+    [Fact]
+    public void Dnp_PublishedLayout_CountsFreeSectors_AndWriterAddsAFileAroundUsedOnes()
+    {
+        var d = new TestDisk(4 * 65_536, _ => 256);
+        var head = d.Sector(1, 1);
+        head[0] = 1; head[1] = 34; head[2] = 0x48; head[0x20] = 1; head[0x21] = 1;
+        TestDisk.Name("NATIVE").CopyTo(head[4..]);
+        TestDisk.Name("NP 1H", 5).CopyTo(head[22..]);
+        var bam = d.Sector(1, 2);
+        new byte[] { 0x48, 0xB7, 0x4E, 0x50, 0xC0, 0, 4 }.CopyTo(bam[2..]);
+        bam.Slice(32, 4 * 32).Fill(0xFF);
+        bam.Slice(32, 4).Clear();
+        bam[36] = 0x1F;
+        bam[64] = 0x03;
+        d.Sector(1, 34)[1] = 0xFF;
+        d.Entry(1, 34, 0, 0x82, "ONE", 2, 0, 2);
+        d.Entry(1, 34, 1, 0x81, "TWO", 2, 2, 1);
+        d.Entry(1, 34, 2, 0x86, "SUB", 2, 3, 2);
+        byte[] one = Enumerable.Range(0, 400).Select(i => (byte)i).ToArray(), two = [1, 2, 3], inner = [4, 5];
+        d.File(one, (2, 0), (2, 1));
+        d.File(two, (2, 2));
+        new byte[] { 2, 4, 0x48 }.CopyTo(d.Sector(2, 3));
+        new byte[] { 2, 3, 1, 1, 1, 34, 0x42 }.CopyTo(d.Sector(2, 3)[0x20..]);
+        d.Sector(2, 4)[1] = 0xFF;
+        d.Entry(2, 4, 0, 0x82, "INNER", 2, 5, 1);
+        d.File(inner, (2, 5));
+
+        Assert.Equal(221 + 250 + 512, DnpImage.Open(d.Bytes).BlocksFree);
+
+        var writer = new DnpWriter(d.Bytes.ToArray());
+        var added = Enumerable.Range(0, 600).Select(i => (byte)(i * 3)).ToArray();
+        writer.WriteFile(Petscii.FromAscii("NEW"), CbmFileType.PRG, added);
+        var bytes = writer.ToBytes();
+        Assert.Equal(d.Bytes[65_536..(65_536 + 6 * 256)], bytes[65_536..(65_536 + 6 * 256)]);
+        var img = DnpImage.Open(bytes);
+        Assert.Equal(new[] { "ONE", "TWO", "SUB", "NEW" }, img.Entries.Select(e => e.Name));
+        Assert.Equal(one, img.ReadFile(img.Entries[0]));
+        Assert.Equal(two, img.ReadFile(img.Entries[1]));
+        Assert.Equal(inner, img.ReadFile(Assert.Single(img.ListSubdirectory(img.Entries[2]))));
+        Assert.Equal(added, img.ReadFile(img.Entries[3]));
+        Assert.Equal(983 - 3, img.BlocksFree);
     }
 }

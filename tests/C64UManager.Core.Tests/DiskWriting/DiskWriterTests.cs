@@ -50,7 +50,7 @@ public class DiskWriterTests
     [InlineData("D71", 1328)]
     [InlineData("D80", 2025)]
     [InlineData("D82", 4108)]
-    [InlineData("DNP", 1021)]
+    [InlineData("DNP", 1020)]
     public void CreateBlank_ReopenAndStoreFiles_ReadsBackSameEntriesContentsAndBlocksFree(string format, int blankFree)
     {
         var blank = Read(format, Blank(format).ToBytes());
@@ -248,9 +248,13 @@ public class DiskWriterTests
         Assert.Equal(new[] { "INSIDE", "NESTED" }, inside.Select(e => e.Name));
         Assert.Equal(data, disk.ReadFile(inside[0]));
         Assert.Equal(free - 2 - 4 - 2, disk.BlocksFree);
+        // NESTED's header points at itself, at SUB's header and at its own entry (its type byte).
+        var raw = writer.ToBytes();
+        var (nested, at) = (inside[1], inside[1].DirLocation);
+        Assert.Equal(new[] { nested.StartTrack, nested.StartSector, sub.StartTrack, sub.StartSector, at.Track, at.Sector, at.Slot * 32 + 2 },
+            raw[((nested.StartTrack - 1) * 65536 + nested.StartSector * 256 + 0x20)..][..7].Select(b => (int)b));
         // The DNP writer stamps the year (since 1900) into byte 25 of each new entry.
         var loc = inside[0].DirLocation;
-        var raw = writer.ToBytes();
         Assert.Equal(DateTime.Now.Year - 1900, raw[(loc.Track - 1) * 65536 + loc.Sector * 256 + loc.Slot * 32 + 25]);
 
         Assert.Throws<CbmConstraintViolationException>(() => writer.RemoveSubdirectory(dir));
@@ -258,6 +262,27 @@ public class DiskWriterTests
         var after = DnpImage.Open(writer.ToBytes());
         Assert.Empty(after.Entries);
         Assert.Equal(free, after.BlocksFree);
+    }
+
+    [Fact]
+    public void Dnp_CreateBlank_WritesPublishedHeaderAndBam_UpTo255Tracks()
+    {
+        Assert.Throws<CbmConstraintViolationException>(() => DnpWriter.CreateBlank(256, P("X"), P("01")));
+        var writer = DnpWriter.CreateBlank(255, P("NATIVE"), P("NP"));
+        var sub = writer.MakeSubdirectory(P("SUB"));
+        var raw = writer.ToBytes();
+
+        var header = raw[256..512];
+        Assert.Equal(new byte[] { 1, 34, 0x48 }, header[..3]);
+        Assert.Equal(new byte[] { 0x31, 0x48 }, header[0x19..0x1B]);
+        Assert.Equal(new byte[] { 1, 1, 0, 0, 0, 0, 0 }, header[0x20..0x27]);
+        var bam = raw[512..768];
+        Assert.Equal(new byte[] { 0x48, 0xB7, 0x4E, 0x50, 0xC0, 0, 255 }, bam[2..9]);
+        // Track 1 in published bit order (sector s is bit 7 - s % 8): S0, header S1, BAM S2..S33
+        // and the root directory S34 are used, the rest free.
+        Assert.Equal(Enumerable.Range(0, 35), Enumerable.Range(0, 256).Where(s => (bam[32 + s / 8] & (0x80 >> (s % 8))) == 0));
+        var subHeader = (sub.StartTrack - 1) * 65536 + sub.StartSector * 256 + 0x20;
+        Assert.Equal(new byte[] { (byte)sub.StartTrack, (byte)sub.StartSector, 1, 1, 1, 34, 2 }, raw[subHeader..(subHeader + 7)]);
     }
 
     [Fact]
