@@ -182,8 +182,8 @@ public sealed class D80Image : ICbmImage
         int total = 0;
         for (int t = Bam1FirstTrack; t <= Bam1LastTrack; t++)
         {
-            // Skip BAM and dir tracks (no data blocks there)
-            if (t == Bam1Track || t == HeaderTrack) continue;
+            // Skip the dir track; track 38 holds files too, its BAM sectors' bits are clear.
+            if (t == HeaderTrack) continue;
             // The first byte of each 5-byte entry is the free count; e.g. track 2 reads bam1[6 +
             // 1×5] = bam1[11].
             total += bam1[BamPreamble + (t - Bam1FirstTrack) * BamBytesPerTrack];

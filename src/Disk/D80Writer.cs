@@ -184,15 +184,13 @@ public sealed class D80Writer : CbmImageWriterBase
     protected override int CountFreeDataBlocks()
     {
         // BAM1 (T38 S0) covers tracks 1..50; BAM2 (T38 S3) covers 51..77.
-        // Mirrors D80Image.ComputeBlocksFree byte-for-byte.
+        // Unlike D80Image.ComputeBlocksFree this leaves out track 38, which the writer never uses.
         var bam1 = ReadSector(Bam1T, Bam1S);
         var bam2 = ReadSector(Bam2T, Bam2S);
         int total = 0;
         for (int t = Bam1Lo; t <= Bam1Hi; t++)
         {
             if (t == Bam1T || t == HeaderTrack) continue;
-            // Must stay identical to D80Image.ComputeBlocksFree so the writer's count agrees with
-            // the reader's BlocksFree.
             total += bam1[Pre + (t - Bam1Lo) * BTrack];
         }
         for (int t = Bam2Lo; t <= Bam2Hi; t++)

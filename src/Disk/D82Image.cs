@@ -197,9 +197,8 @@ public sealed class D82Image : ICbmImage
             int Free = 0;
             for (int Track = 1; Track <= TrackCountValue; Track++)
             {
-                // Tracks 38 and 39 are skipped because they hold the BAM and the header/directory,
-                // so BlocksFree counts only data blocks.
-                if (Track == BamTrack) continue; // BAM track itself is reserved
+                // Track 39 is skipped because it holds the header/directory; track 38 holds files
+                // too, its BAM sectors' bits are clear.
                 if (Track == HeaderTrack) continue; // header sector is reserved
                 (int BamSector, int ByteOffset) = BamLocation(Track);
                 byte[] Sector = ReadSector(bytes, BamTrack, BamSector);

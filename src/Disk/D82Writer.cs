@@ -109,7 +109,7 @@ public sealed class D82Writer : CbmImageWriterBase
         WriteSector(headerTrack, firstDir, DirSec);
 
         // All of tracks 38 and 39 are reserved, not only the BAM and header sectors. This keeps
-        // the BAM in line with the skipped tracks in ComputeBlocksFree.
+        // the BAM in line with the skipped tracks in CountFreeDataBlocks.
         for (int I = 0; I < D82Image.SectorsForTrack(bamT); I++) AllocateSector(bamT, I);
         for (int I = 0; I < D82Image.SectorsForTrack(headerTrack); I++) AllocateSector(headerTrack, I);
     }
@@ -145,7 +145,7 @@ public sealed class D82Writer : CbmImageWriterBase
         int Free = 0;
         for (int Trk = 1; Trk <= D82Image.TrackCountValue; Trk++)
         {
-            // Reserved tracks are left out so this count matches D82Image.ComputeBlocksFree.
+            // Reserved tracks are left out, as allocation never uses them; D82Image counts track 38.
             if (Trk == bamT || Trk == headerTrack) continue;
             (int Sec, int TrackByte) = D82Image.BamLocation(Trk);
             byte[] Rec = ReadSector(bamT, Sec);

@@ -55,6 +55,35 @@ public class CbmImageTests
         Assert.Equal(data, img.ReadFile(e));
     }
 
+    // The published 8050/8250 layout: header 39/0 links to the BAM chain 38/0, 38/3 (38/6, 38/9),
+    // which ends at the directory 39/1; each BAM sector covers 50 tracks.
+    [Theory]
+    [InlineData("D80", 2052)]
+    [InlineData("D82", 4133)]
+    public void BlankDisk_BlocksFree_LeavesOutOnlyTheDirectoryTrackAndBamSectors(string format, int free)
+    {
+        var l = Layouts[format];
+        var d = Build(l);
+        d.Sector(39, 0)[0] = 38; d.Sector(39, 0)[1] = 0;
+        int tracks = format == "D80" ? 77 : 154, bams = (tracks + 49) / 50;
+        for (int t = 1; t <= tracks; t++)
+        {
+            int k = (t - 1) / 50, o = 6 + (t - 1) % 50 * 5;
+            var bam = d.Sector(38, k * 3);
+            bam[0] = (byte)(k < bams - 1 ? 38 : 39); bam[1] = (byte)(k < bams - 1 ? k * 3 + 3 : 1);
+            bam[2] = 0x43; bam[4] = (byte)(k * 50 + 1); bam[5] = (byte)Math.Min(k * 50 + 51, tracks + 1);
+            bam[o] = 0;
+            for (int s = 0; s < l.Spt(t); s++)
+                if (!(t == 38 && s % 3 == 0 && s / 3 < bams) && !(t == 39 && s < 2))
+                {
+                    bam[o]++;
+                    bam[o + 1 + s / 8] |= (byte)(1 << s % 8);
+                }
+        }
+
+        Assert.Equal(free, format == "D80" ? D80Image.Open(d.Bytes).BlocksFree : D82Image.Open(d.Bytes).BlocksFree);
+    }
+
     [Theory]
     [InlineData("D71")]
     [InlineData("D80")]
