@@ -75,8 +75,9 @@ public static class ImageFormatDetector
         if (length is 533248 or 535331) return CbmImageFormat.D80;
         if (length is 1066496 or 1070662) return CbmImageFormat.D82;
         // Nib sizes, like Dnp ones, are only multiples of a block size, too loose to trust alone,
-        // so they also require the extension.
-        if (ext == "nib" && length >= 286720 && length <= 409600 && length % 8192 == 0) return CbmImageFormat.Nib;
+        // so they also require the extension. The 256-byte "MNIB-1541-RAW" header is not counted.
+        long nib = length - (BinaryFields.StartsWithAscii(head, "MNIB-1541-RAW") ? 256 : 0);
+        if (ext == "nib" && nib >= 286720 && nib <= 409600 && nib % 8192 == 0) return CbmImageFormat.Nib;
 
         return ext switch
         {

@@ -1,3 +1,5 @@
+using C64UManager.Core.Binary;
+
 namespace C64UManager.Core.Disk;
 
 public sealed class NibImage
@@ -30,12 +32,14 @@ public sealed class NibImage
         ArgumentNullException.ThrowIfNull(bytes);
         if (bytes.Length == 0)
             throw new InvalidDataException("NIB file is empty.");
-        // Example: 35 tracks of 8192 bytes give 286720 bytes; anything not divisible by 8192 is
-        // rejected before the track count is checked.
-        if (bytes.Length % TrackLength != 0)
+        // A 256-byte header starting "MNIB-1541-RAW" comes before the track blocks when present.
+        // Example: 35 tracks of 8192 bytes give 286720 bytes after it; anything not divisible by
+        // 8192 is rejected before the track count is checked.
+        int length = bytes.Length - (BinaryFields.StartsWithAscii(bytes, "MNIB-1541-RAW") ? 256 : 0);
+        if (length % TrackLength != 0)
             throw new InvalidDataException($"NIB length {bytes.Length} is not a multiple of {TrackLength} (expected one track block per {TrackLength} bytes).");
 
-        int tracks = bytes.Length / TrackLength;
+        int tracks = length / TrackLength;
         if (tracks < MinTrackCount || tracks > MaxTrackCount)
             throw new InvalidDataException($"NIB track count {tracks} is outside the supported range {MinTrackCount}..{MaxTrackCount}.");
 

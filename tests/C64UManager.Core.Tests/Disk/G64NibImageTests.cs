@@ -41,4 +41,14 @@ public class G64NibImageTests
         Assert.Throws<InvalidDataException>(() => NibImage.Open(new byte[35 * 8192 + 1]));
         Assert.Throws<InvalidDataException>(() => NibImage.Open(new byte[34 * 8192]));
     }
+
+    [Fact]
+    public void Nib_WithHeader_OpensAndPassesTheDetectorSizeRule()
+    {
+        var b = new byte[256 + 35 * 8192];
+        Encoding.ASCII.GetBytes("MNIB-1541-RAW").CopyTo(b, 0);
+
+        Assert.Equal(35, NibImage.Open(b).TrackCount);
+        Assert.Equal(CbmImageFormat.Nib, ImageFormatDetector.Detect("a.nib", b, b.Length));
+    }
 }
