@@ -101,6 +101,11 @@ public static class DiskValidator
                 // Each block carries 254 data bytes, so 255 bytes need 2 blocks. An empty file
                 // still takes one block.
                 int ActualBlocks = Data.Length == 0 ? 1 : (Data.Length + 253) / 254;
+                // A GEOS file's count also holds its info sector; a VLIR file's holds its index
+                // sector and the blocks of every record.
+                if (E.GeosStructure == GeosFileStructure.SplitFile)
+                    ActualBlocks = 1 + image.ReadVlirRecords(E).Sum(r => (r.Length + 253) / 254);
+                if (E.IsGeos) ActualBlocks++;
                 if (ActualBlocks != E.SizeBlocks)
                     Issues.Add(new Issue("warn", E.Name, $"Block-count mismatch: dir zegt {E.SizeBlocks}, chain levert {ActualBlocks}."));
             }

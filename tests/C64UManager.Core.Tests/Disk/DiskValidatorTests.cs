@@ -38,4 +38,26 @@ public class DiskValidatorTests
         Assert.Contains(report.Issues, i => i.Severity == "warn" && i.EntryName == "ORPHAN");
         Assert.Contains(report.Issues, i => i.Severity == "warn" && i.Message.StartsWith("BAM track 2:"));
     }
+
+    [Fact]
+    public void Validate_GeosFiles_CountTheirInfoIndexAndRecordBlocks()
+    {
+        var d = TestDisk.D64();
+        d.Entry(18, 1, 0, 0x83, "SEQ", 17, 0, 3, geosType: 6, info: (17, 2));                // info + 2 data blocks
+        d.Entry(18, 1, 1, 0x83, "VLIR", 17, 3, 5, geosType: 6, structure: 1, info: (17, 7)); // info + index + 2 + 0 + 1
+        d.File(new byte[300], (17, 0), (17, 1));
+        d.File(new byte[254], (17, 2));
+        var index = d.Sector(17, 3);
+        index[1] = 0xFF;
+        index[2] = 17; index[3] = 4; index[5] = 0xFF; index[6] = 17; index[7] = 6; // records 0, 1 (empty), 2
+        d.File(new byte[300], (17, 4), (17, 5));
+        d.File([1], (17, 6));
+        d.File(new byte[254], (17, 7));
+
+        Assert.True(DiskValidator.Validate(D64Image.Open(d.Bytes)).IsClean);
+
+        d.Sector(18, 1)[30] = 2; // SEQ counted without its info sector
+        var issue = Assert.Single(DiskValidator.Validate(D64Image.Open(d.Bytes)).Issues);
+        Assert.Equal(("warn", "SEQ"), (issue.Severity, issue.EntryName));
+    }
 }

@@ -24,14 +24,14 @@ internal sealed class TestDisk(int length, Func<int, int> sectorsInTrack)
         return b;
     }
 
-    /// <summary>Writes a directory slot: type byte, start T/S, name, block count, GEOS type and structure.</summary>
+    /// <summary>Writes a directory slot: type byte, start T/S, name, block count, GEOS type, structure and info T/S.</summary>
     public void Entry(int dt, int ds, int slot, byte type, string name, int t, int s, int blocks,
-        byte geosType = 0, byte structure = 0)
+        byte geosType = 0, byte structure = 0, (int T, int S) info = default)
     {
         var e = Sector(dt, ds).Slice(slot * 32, 32);
         e[2] = type; e[3] = (byte)t; e[4] = (byte)s;
         Name(name).CopyTo(e[5..]);
-        e[23] = structure; e[24] = geosType;
+        e[21] = (byte)info.T; e[22] = (byte)info.S; e[23] = structure; e[24] = geosType;
         e[30] = (byte)blocks; e[31] = (byte)(blocks >> 8);
     }
 
