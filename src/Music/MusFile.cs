@@ -54,6 +54,7 @@ public sealed record MusFile(
 
         foreach (var b in text)
         {
+            if (b == 0) break;                                             // a zero byte ends the text
             // Other control bytes and shifted PETSCII are dropped without a break, so the text on
             // each side of them joins.
             if (b == 0x0D) AppendLine(lines, sb);                          // C64 CR terminates a line

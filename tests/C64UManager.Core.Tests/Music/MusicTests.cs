@@ -28,6 +28,15 @@ public class MusicTests
     }
 
     [Fact]
+    public void MusFile_Parse_StopsAtTheTextsZeroByte()
+    {
+        var mus = MusFile.Parse(Mus("MY SONG\rFOR YOU\0\rMUSIC BY NOBODY\r"));
+
+        Assert.Equal(["MY SONG", "FOR YOU"], mus.TextLines);
+        Assert.Equal("", mus.Author);
+    }
+
+    [Fact]
     public void MusPrgBuilder_Build_PatchesScaffoldAndAppendsSong()
     {
         var wds = Encoding.ASCII.GetBytes("LYRICS\rHELLO\r");
