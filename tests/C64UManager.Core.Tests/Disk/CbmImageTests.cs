@@ -44,12 +44,13 @@ public class CbmImageTests
         d.File(data, (2, 0), (2, 1));
 
         var img = l.Open(d.Bytes);
+        var head = TestDisk.Head(img);
 
-        Assert.Equal("MULTI", img.DiskName);
-        Assert.Equal("ZZ", img.DiskId);
-        Assert.Equal(l.Dos, img.DosVersion);
-        Assert.Equal(5, img.BlocksFree);
-        Assert.Null(img.ErrorMap);
+        Assert.Equal("MULTI", head.Name);
+        Assert.Equal("ZZ", head.Id);
+        Assert.Equal(l.Dos, head.Dos);
+        Assert.Equal(5, head.Free);
+        Assert.Null(head.Errors);
         var e = Assert.Single(img.Entries);
         Assert.Equal(("PROG", CbmFileType.PRG, 2), (e.Name, e.Type, e.SizeBlocks));
         Assert.Equal(data, img.ReadFile(e));

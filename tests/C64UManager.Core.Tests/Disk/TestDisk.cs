@@ -1,4 +1,5 @@
 using System.Text;
+using C64UManager.Core.Disk;
 
 namespace C64UManager.Core.Tests.Disk;
 
@@ -48,6 +49,18 @@ internal sealed class TestDisk(int length, Func<int, int> sectorsInTrack)
             part.CopyTo(sec[2..]);
         }
     }
+
+    /// <summary>The header fields, which each reader has as its own members rather than through ICbmImage.</summary>
+    public static (string Name, string Id, byte Dos, int Free, IReadOnlyList<byte>? Errors) Head(ICbmImage img) => img switch
+    {
+        D64Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D71Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D80Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D81Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D82Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        DnpImage i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        _ => throw new ArgumentException(img.GetType().Name),
+    };
 
     /// <summary>A 35-track D64 (optionally with an error map) named "TEST DISK" / "AB 2A".</summary>
     public static TestDisk D64(bool errorInfo = false)

@@ -1,4 +1,5 @@
 using C64UManager.Core.Disk;
+using C64UManager.Core.Tests.Disk;
 
 namespace C64UManager.Core.Tests.DiskWriting;
 
@@ -54,10 +55,11 @@ public class DiskWriterTests
     public void CreateBlank_ReopenAndStoreFiles_ReadsBackSameEntriesContentsAndBlocksFree(string format, int blankFree)
     {
         var blank = Read(format, Blank(format).ToBytes());
-        Assert.Equal("TEST DISK", blank.DiskName);
-        Assert.Equal("AB", blank.DiskId);
+        var head = TestDisk.Head(blank);
+        Assert.Equal("TEST DISK", head.Name);
+        Assert.Equal("AB", head.Id);
         Assert.Empty(blank.Entries);
-        Assert.Equal(blankFree, blank.BlocksFree);
+        Assert.Equal(blankFree, head.Free);
 
         var writer = Reopen(format, Blank(format).ToBytes());
         byte[] big = Data(700 * 254 - 10), small = Data(10, 2);
@@ -72,7 +74,7 @@ public class DiskWriterTests
         Assert.Equal(big, disk.ReadFile(disk.Entries[0]));
         Assert.Equal(small, disk.ReadFile(disk.Entries[1]));
         Assert.Empty(disk.ReadFile(disk.Entries[2]));
-        Assert.Equal(blankFree - 702, disk.BlocksFree);
+        Assert.Equal(blankFree - 702, TestDisk.Head(disk).Free);
     }
 
     [Fact]
@@ -155,7 +157,7 @@ public class DiskWriterTests
         var disk = Read(format, writer.ToBytes());
         Assert.Equal(capacity, disk.Entries.Count);
         Assert.Equal($"E{capacity - 1}", disk.Entries[^1].Name);
-        Assert.Equal(Read(format, Blank(format).ToBytes()).BlocksFree, disk.BlocksFree);
+        Assert.Equal(TestDisk.Head(Read(format, Blank(format).ToBytes())).Free, TestDisk.Head(disk).Free);
     }
 
     [Fact]
