@@ -4,7 +4,7 @@ namespace C64UManager.Core.DirArt;
 /// The diagonal strokes through a cell: the backslash (down-right) and the forward slash
 /// (down-left); both together are the diagonal cross.
 /// </summary>
-[System.Flags]
+[Flags]
 public enum DiagonalStroke : byte
 {
     None = 0,

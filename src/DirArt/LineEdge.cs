@@ -3,7 +3,7 @@ namespace C64UManager.Core.DirArt;
 /// <summary>
 /// The arms of a straight line glyph: the cell edges (north, east, south, west) it joins.
 /// </summary>
-[System.Flags]
+[Flags]
 public enum LineEdge : byte
 {
     None = 0,

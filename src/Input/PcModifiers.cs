@@ -4,7 +4,7 @@ namespace C64UManager.Core.Input;
 /// The modifier keys held with a <see cref="PcKey"/>; Left and Right Alt are told apart because
 /// Right Alt is the graphics shift.
 /// </summary>
-[System.Flags]
+[Flags]
 public enum PcModifiers
 {
     None = 0,
