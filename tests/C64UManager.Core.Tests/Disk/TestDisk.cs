@@ -1,4 +1,5 @@
 using System.Text;
+using C64UManager.Core.Disk;
 
 namespace C64UManager.Core.Tests.Disk;
 
@@ -24,14 +25,14 @@ internal sealed class TestDisk(int length, Func<int, int> sectorsInTrack)
         return b;
     }
 
-    /// <summary>Writes a directory slot: type byte, start T/S, name, block count, GEOS type and structure.</summary>
+    /// <summary>Writes a directory slot: type byte, start T/S, name, block count, GEOS type, structure and info T/S.</summary>
     public void Entry(int dt, int ds, int slot, byte type, string name, int t, int s, int blocks,
-        byte geosType = 0, byte structure = 0)
+        byte geosType = 0, byte structure = 0, (int T, int S) info = default)
     {
         var e = Sector(dt, ds).Slice(slot * 32, 32);
         e[2] = type; e[3] = (byte)t; e[4] = (byte)s;
         Name(name).CopyTo(e[5..]);
-        e[23] = structure; e[24] = geosType;
+        e[21] = (byte)info.T; e[22] = (byte)info.S; e[23] = structure; e[24] = geosType;
         e[30] = (byte)blocks; e[31] = (byte)(blocks >> 8);
     }
 
@@ -48,6 +49,18 @@ internal sealed class TestDisk(int length, Func<int, int> sectorsInTrack)
             part.CopyTo(sec[2..]);
         }
     }
+
+    /// <summary>The header fields, which each reader has as its own members rather than through ICbmImage.</summary>
+    public static (string Name, string Id, byte Dos, int Free, IReadOnlyList<byte>? Errors) Head(ICbmImage img) => img switch
+    {
+        D64Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D71Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D80Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D81Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        D82Image i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        DnpImage i => (i.DiskName, i.DiskId, i.DosVersion, i.BlocksFree, i.ErrorMap),
+        _ => throw new ArgumentException(img.GetType().Name),
+    };
 
     /// <summary>A 35-track D64 (optionally with an error map) named "TEST DISK" / "AB 2A".</summary>
     public static TestDisk D64(bool errorInfo = false)
