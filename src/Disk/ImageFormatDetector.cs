@@ -76,7 +76,7 @@ public static class ImageFormatDetector
         if (length is 1066496 or 1070662) return CbmImageFormat.D82;
         // Nib sizes, like Dnp ones, are only multiples of a block size, too loose to trust alone,
         // so they also require the extension. The 256-byte "MNIB-1541-RAW" header is not counted.
-        long nib = length - (BinaryFields.StartsWithAscii(head, "MNIB-1541-RAW") ? 256 : 0);
+        long nib = NibImage.TrackBytes(head, length);
         if (ext == "nib" && nib >= 286720 && nib <= 409600 && nib % 8192 == 0) return CbmImageFormat.Nib;
 
         return ext switch

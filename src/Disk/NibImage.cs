@@ -27,19 +27,25 @@ public sealed class NibImage
         return Open(buf.ToArray());
     }
 
+    /// <summary>
+    /// The length of the track blocks: a 256-byte header starting "MNIB-1541-RAW" comes before
+    /// them when present.
+    /// </summary>
+    internal static long TrackBytes(ReadOnlySpan<byte> head, long length) =>
+        length - (BinaryFields.StartsWithAscii(head, "MNIB-1541-RAW") ? 256 : 0);
+
     public static NibImage Open(byte[] bytes)
     {
         ArgumentNullException.ThrowIfNull(bytes);
         if (bytes.Length == 0)
             throw new InvalidDataException("NIB file is empty.");
-        // A 256-byte header starting "MNIB-1541-RAW" comes before the track blocks when present.
-        // Example: 35 tracks of 8192 bytes give 286720 bytes after it; anything not divisible by
-        // 8192 is rejected before the track count is checked.
-        int length = bytes.Length - (BinaryFields.StartsWithAscii(bytes, "MNIB-1541-RAW") ? 256 : 0);
+        // Example: 35 tracks of 8192 bytes give 286720 bytes after any header; anything not
+        // divisible by 8192 is rejected before the track count is checked.
+        long length = TrackBytes(bytes, bytes.Length);
         if (length % TrackLength != 0)
             throw new InvalidDataException($"NIB length {bytes.Length} is not a multiple of {TrackLength} (expected one track block per {TrackLength} bytes).");
 
-        int tracks = length / TrackLength;
+        int tracks = (int)(length / TrackLength);
         if (tracks < MinTrackCount || tracks > MaxTrackCount)
             throw new InvalidDataException($"NIB track count {tracks} is outside the supported range {MinTrackCount}..{MaxTrackCount}.");
 
