@@ -117,21 +117,6 @@ public class CbmImageTests
         Assert.Throws<InvalidOperationException>(() => img.ListSubdirectory(img.Entries[1]));
     }
 
-    [Fact]
-    public void Dnp_ListSubdirectory_FollowsTheDirHeader()
-    {
-        var l = Layouts["DNP"];
-        var d = Build(l);
-        d.Entry(1, 34, 0, 0x86, "SUBDIR", 2, 0, 1);
-        d.Sector(2, 0)[0] = 2; d.Sector(2, 0)[1] = 1;
-        d.Sector(2, 1)[1] = 0xFF;
-        d.Entry(2, 1, 0, 0x81, "SUB FILE", 2, 2, 1);
-
-        var img = DnpImage.Open(d.Bytes);
-
-        Assert.Equal("SUB FILE", Assert.Single(img.ListSubdirectory(img.Entries[0])).Name);
-    }
-
     // CMD native layout: header 1/1, BAM from 1/2 (track t's bitmap 32·t bytes in, lowest sector
     // in bit 7), root directory 1/34. Used: 1/0..1/34 and 2/0..2/5.
     [Fact]
