@@ -194,8 +194,9 @@ internal static class CbmDirectoryWriter
             ?? throw new CbmConstraintViolationException(
                 "Entry '" + entry.Name + "' not found in directory.");
 
-        // Free the data chain
+        // Free the data chain, and a REL file's side-sector chain
         FreeChain(geometry, entry.StartTrack, entry.StartSector);
+        if (entry.Type == CbmFileType.REL) FreeChain(geometry, entry.RelSideTrack, entry.RelSideSector);
 
         // Clear the dir entry
         var (t, s, e) = loc;

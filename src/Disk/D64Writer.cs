@@ -296,8 +296,8 @@ public sealed class D64Writer : CbmImageWriterBase
             {
                 block[0] = 0;
                 // For a partial last side sector this is the offset of its final used byte. With 5
-                // entries the value is 16 + 10 = 26.
-                block[1] = dataInBlock == 120 ? (byte)0xFF : (byte)(16 + 2 * dataInBlock);
+                // entries the value is 15 + 10 = 25.
+                block[1] = dataInBlock == 120 ? (byte)0xFF : (byte)(15 + 2 * dataInBlock);
             }
             block[2] = (byte)side;
             block[3] = recordLength;

@@ -412,7 +412,7 @@ public sealed class C64URestClient : IC64URestClient
         => ExecuteAsync(async () =>
         {
             using var c = NewClient();
-            var path = $"v1/machine:writemem?address={address}";
+            var path = $"v1/machine:writemem?address={address:X4}";
             using var content = new ByteArrayContent(data);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             using var resp = await c.PostAsync(path, content, ct).ConfigureAwait(false);

@@ -99,7 +99,7 @@ public sealed class DeviceRestServer
             ("PUT", [("runners:run_crt" or "runners:sidplay") and var r]) =>
                 Record(r, Need(q, "file"), ReadFile(Need(q, "file")).Length + " bytes" + (q["songnr"] is { } n ? ", song " + n : "")),
             ("PUT", [("machine:reset" or "machine:reboot" or "machine:poweroff") and var m]) => Record(m),
-            ("POST", ["machine:writemem"]) => WriteMem(int.Parse(Need(q, "address")), body, record: true),
+            ("POST", ["machine:writemem"]) => WriteMem(Convert.ToInt32(Need(q, "address"), 16), body, record: true),
             ("GET", ["configs"]) => new JsonObject { ["categories"] = new JsonArray(_configs.Keys.Select(k => (JsonNode)k).ToArray()) },
             ("GET", ["configs", var c]) => new JsonObject
             {

@@ -303,6 +303,15 @@ public class DiskWriterTests
         var side = disk.ReadRawSector(entry.RelSideTrack, entry.RelSideSector);
         Assert.Equal(new[] { 0, 64, entry.StartTrack, entry.StartSector }, new int[] { side[2], side[3], side[16], side[17] });
         Assert.Equal(664 - 132, disk.BlocksFree);
+        var last = disk.ReadRawSector(side[0], side[1]);
+        Assert.Equal(15 + 2 * 10, last[1]);   // the last side sector lists data blocks 121-130
+
+        writer.DeleteFile(entry);
+        disk = D64Image.Open(writer.ToBytes());
+        Assert.Equal(664, disk.BlocksFree);
+        var bam = disk.ReadRawSector(18, 0);
+        foreach (var (t, s) in new[] { (entry.RelSideTrack, entry.RelSideSector), (side[0], side[1]) })
+            Assert.NotEqual(0, bam[4 * t + 1 + s / 8] & (1 << (s % 8)));
 
         ICbmImageWriter d71 = D71Writer.CreateBlank(P("X"), P("01"));
         Assert.Throws<NotSupportedException>(() => d71.WriteRelFile(P("REL"), data, 64));
