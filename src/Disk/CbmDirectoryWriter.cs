@@ -425,8 +425,16 @@ internal static class CbmDirectoryWriter
     internal static (int t, int s, int slot)? LocateDirSlot(
         ICbmDiskGeometry geometry, int dirTrack, int dirSector, CbmEntry entry)
     {
-        // Fast path: the directory parse already recorded where this entry lives.
-        if (entry.DirLocation.IsValid) return (entry.DirLocation.Track, entry.DirLocation.Sector, entry.DirLocation.Slot);
+        // Fast path: the directory parse already recorded where this entry lives, and the slot
+        // still holds it (not deleted or reused since), matched as the walk below matches.
+        if (entry.DirLocation.IsValid)
+        {
+            var d = geometry.ReadSector(entry.DirLocation.Track, entry.DirLocation.Sector);
+            int p = entry.DirLocation.Slot * DirEntrySize;
+            if (d[p + 2] != 0 && d[p + 3] == entry.StartTrack && d[p + 4] == entry.StartSector
+                && d.AsSpan(p + 5, 16).SequenceEqual(entry.NameBytes))
+                return (entry.DirLocation.Track, entry.DirLocation.Sector, entry.DirLocation.Slot);
+        }
 
         int t = dirTrack, s = dirSector;
         var seen = new HashSet<int>();
@@ -461,6 +469,7 @@ internal static class CbmDirectoryWriter
         byte[] canonName,
         CbmEntry? ignoreEntry)
     {
+        var self = ignoreEntry is null ? null : LocateDirSlot(geometry, dirTrack, dirSector, ignoreEntry);
         int t = dirTrack, s = dirSector;
         var seen = new HashSet<int>();
         while (t != 0)
@@ -474,12 +483,9 @@ internal static class CbmDirectoryWriter
                 if (data[o + 2] == 0) continue;
                 var existing = data.AsSpan(o + 5, 16);
                 if (!CbmFormatConstraints.NamesEqual(existing, canonName)) continue;
-                // The entry being renamed is recognised only by its start track and sector, so
-                // another entry with the same start and name still counts as itself.
-                if (ignoreEntry is not null
-                    && data[o + 3] == ignoreEntry.StartTrack
-                    && data[o + 4] == ignoreEntry.StartSector)
-                    continue;
+                // The entry being renamed is recognised by its own slot, so another entry with the
+                // same start (two chainless entries) still counts as a duplicate.
+                if (self == (t, s, i)) continue;
                 throw new CbmConstraintViolationException(
                     "A file named '" + Petscii.ToAsciiTrimmed(canonName) + "' already exists.");
             }

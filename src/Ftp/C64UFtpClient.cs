@@ -65,7 +65,8 @@ public sealed class C64UFtpClient : IC64UFtpClient, IAsyncDisposable
         client.Config.DataConnectionReadTimeout = 15000;
         // One retry keeps the total wait on an unreachable device near the short timeouts above.
         client.Config.RetryAttempts = 1;
-        await client.Connect(ct);
+        try { await client.Connect(ct); }
+        catch { await client.DisposeAsync(); throw; }
         // Assigned only after Connect succeeds, so a failed connect leaves _client null and the
         // next call connects again.
         _client = client;
@@ -239,36 +240,52 @@ public sealed class C64UFtpClient : IC64UFtpClient, IAsyncDisposable
         return null;
     }
 
-    public Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress, CancellationToken ct = default) =>
-        WithReconnectAsync(async c =>
+    public Task DownloadAsync(string remotePath, Stream destination, IProgress<long>? progress, CancellationToken ct = default)
+    {
+        long start = destination.CanSeek ? destination.Position : 0;
+        return WithReconnectAsync(async c =>
         {
+            // A retry after a broken-off transfer writes over the first attempt's bytes, not after them.
+            if (destination.CanSeek) destination.Position = start;
             var p = progress is null ? null : new Progress<FtpProgress>(pr => progress.Report(pr.TransferredBytes));
             // Offset 0 downloads the whole file; only full downloads count toward the
             // transferred-file telemetry.
-            await c.DownloadStream(destination, NormalizePath(remotePath), 0, p, token: ct);
+            // FluentFTP answers a transfer that broke off with false rather than an exception.
+            if (!await c.DownloadStream(destination, NormalizePath(remotePath), 0, p, token: ct))
+                throw new IOException($"Download of '{remotePath}' broke off.");
             SessionTelemetry.Counters?.OnFileTransferred();
         }, ct);
+    }
 
     public Task DownloadFromOffsetAsync(
         string remotePath,
         Stream destination,
         long offset,
         IProgress<long>? progress,
-        CancellationToken ct = default) =>
-        WithReconnectAsync(async c =>
+        CancellationToken ct = default)
+    {
+        long start = destination.CanSeek ? destination.Position : 0;
+        return WithReconnectAsync(async c =>
         {
+            // A retry after a broken-off transfer writes over the first attempt's bytes, not after them.
+            if (destination.CanSeek) destination.Position = start;
             var p = progress is null ? null : new Progress<FtpProgress>(pr => progress.Report(pr.TransferredBytes));
             // Resumes at the given byte offset; the caller's stream must already hold the first
             // offset bytes.
-            await c.DownloadStream(destination, NormalizePath(remotePath), offset, p, token: ct);
+            if (!await c.DownloadStream(destination, NormalizePath(remotePath), offset, p, token: ct))
+                throw new IOException($"Download of '{remotePath}' broke off.");
         }, ct);
+    }
 
     public Task UploadAsync(Stream source, string remotePath, IProgress<long>? progress, CancellationToken ct = default) =>
         WithReconnectAsync(async c =>
         {
             var p = progress is null ? null : new Progress<FtpProgress>(pr => progress.Report(pr.TransferredBytes));
             // Overwrites an existing remote file and creates missing parent directories.
-            await c.UploadStream(source, NormalizePath(remotePath), FtpRemoteExists.Overwrite, createRemoteDir: true, progress: p, token: ct);
+            // A broken-off upload is answered with Failed rather than an exception; the retry sends
+            // a seekable source from its start again.
+            if (await c.UploadStream(source, NormalizePath(remotePath), FtpRemoteExists.Overwrite, createRemoteDir: true, progress: p, token: ct) == FtpStatus.Failed)
+                throw new IOException($"Upload of '{remotePath}' broke off.");
             SessionTelemetry.Counters?.OnFileTransferred();
         }, ct);
 

@@ -247,9 +247,14 @@ public sealed class SessionTelemetryService : ISessionCounters, IAsyncDisposable
             // Swallow — never let telemetry break startup.
         }
 
-        _loopCts = new CancellationTokenSource();
-        // The loop runs unawaited; EndAsync and DisposeAsync await it after cancelling.
-        _loopTask = HeartbeatLoopAsync(_loopCts.Token);
+        lock (_gate)
+        {
+            // An EndAsync that came while session-start was awaited has already ended the session.
+            if (_ended) return;
+            _loopCts = new CancellationTokenSource();
+            // The loop runs unawaited; EndAsync and DisposeAsync await it after cancelling.
+            _loopTask = HeartbeatLoopAsync(_loopCts.Token);
+        }
     }
 
     private async Task HeartbeatLoopAsync(CancellationToken ct)

@@ -187,6 +187,7 @@ public class DiskWriterTests
         Assert.Throws<CbmConstraintViolationException>(() => writer.RenameFile(a, P("B")));
 
         writer.RenameFile(a, P("C"));
+        a = D64Image.Open(writer.ToBytes()).Entries[0];
         writer.SetEntryFlags(a, locked: true, closed: false);
         writer.SetFileType(a, CbmFileType.SEQ);
         writer.SetBlockCount(a, 99);
@@ -196,12 +197,20 @@ public class DiskWriterTests
         Assert.Equal(99, c.SizeBlocks);
 
         Assert.Equal(3, writer.RecalculateBlockCount(c));
-        // Deleting the same entry twice frees its blocks once.
+        // An entry already deleted is refused, even once a new file has taken its slot.
         writer.DeleteFile(b);
-        writer.DeleteFile(b);
+        var d = writer.WriteFile(P("D"), CbmFileType.PRG, Data(300));
+        Assert.Throws<CbmConstraintViolationException>(() => writer.DeleteFile(b));
+        writer.DeleteFile(d);
+
+        // Two entries without a chain both start at 0/0; the renamed one is told apart by its slot.
+        var x = writer.WriteDirectoryEntry(P("X"), CbmFileType.DEL, 0);
+        writer.WriteDirectoryEntry(P("Y"), CbmFileType.DEL, 0);
+        Assert.Throws<CbmConstraintViolationException>(() => writer.RenameFile(x, P("Y")));
+        writer.DeleteFile(x);
 
         var disk = D64Image.Open(writer.ToBytes());
-        Assert.Equal(3, Assert.Single(disk.Entries).SizeBlocks);
+        Assert.Equal(["C", "Y"], disk.Entries.Select(e => e.Name));
         Assert.Equal(661, disk.BlocksFree);
     }
 
