@@ -426,15 +426,11 @@ internal static class CbmDirectoryWriter
         ICbmDiskGeometry geometry, int dirTrack, int dirSector, CbmEntry entry)
     {
         // Fast path: the directory parse already recorded where this entry lives, and the slot
-        // still holds it (not deleted or reused since), matched as the walk below matches.
-        if (entry.DirLocation.IsValid)
-        {
-            var d = geometry.ReadSector(entry.DirLocation.Track, entry.DirLocation.Sector);
-            int p = entry.DirLocation.Slot * DirEntrySize;
-            if (d[p + 2] != 0 && d[p + 3] == entry.StartTrack && d[p + 4] == entry.StartSector
-                && d.AsSpan(p + 5, 16).SequenceEqual(entry.NameBytes))
-                return (entry.DirLocation.Track, entry.DirLocation.Sector, entry.DirLocation.Slot);
-        }
+        // still holds it (not deleted or reused since).
+        if (entry.DirLocation.IsValid
+            && SlotHolds(geometry.ReadSector(entry.DirLocation.Track, entry.DirLocation.Sector),
+                entry.DirLocation.Slot * DirEntrySize, entry))
+            return (entry.DirLocation.Track, entry.DirLocation.Sector, entry.DirLocation.Slot);
 
         int t = dirTrack, s = dirSector;
         var seen = new HashSet<int>();
@@ -445,22 +441,26 @@ internal static class CbmDirectoryWriter
             var data = geometry.ReadSector(t, s);
             for (int i = 0; i < DirEntriesPerSector; i++)
             {
-                int o = i * DirEntrySize;
-                if (data[o + 2] == 0) continue;
-                // Without a cached location, an entry is matched by start track, start sector and
-                // all 16 raw name bytes.
-                if (data[o + 3] != entry.StartTrack) continue;
-                if (data[o + 4] != entry.StartSector) continue;
-                bool nameMatch = true;
-                for (int k = 0; k < 16; k++)
-                    if (data[o + 5 + k] != entry.NameBytes[k]) { nameMatch = false; break; }
-                if (!nameMatch) continue;
-                return (t, s, i);
+                if (SlotHolds(data, i * DirEntrySize, entry)) return (t, s, i);
             }
             byte nextT = data[0], nextS = data[1];
             t = nextT; s = nextS;
         }
         return null;
+    }
+
+    /// <summary>
+    /// Whether the live slot at offset <paramref name="o"/> holds the entry: matched by start
+    /// track, start sector and all 16 raw name bytes.
+    /// </summary>
+    private static bool SlotHolds(byte[] data, int o, CbmEntry entry)
+    {
+        if (data[o + 2] == 0) return false;
+        if (data[o + 3] != entry.StartTrack) return false;
+        if (data[o + 4] != entry.StartSector) return false;
+        for (int k = 0; k < 16; k++)
+            if (data[o + 5 + k] != entry.NameBytes[k]) return false;
+        return true;
     }
 
     internal static void EnsureNoDuplicateName(
