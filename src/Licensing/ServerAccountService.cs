@@ -527,7 +527,7 @@ public sealed partial class ServerAccountService : IAccountService
         return _store.SaveAsync(ct);
     }
 
-    // ── Phase B: device + token lifecycle ───────────────────────────
+    // ── Device + token lifecycle ────────────────────────────────────
 
     /// <summary>Local device nickname set at sign-in, or null on fresh systems.</summary>
     public string? LocalDeviceName
@@ -808,7 +808,7 @@ public sealed partial class ServerAccountService : IAccountService
         StateChanged?.Invoke();
     }
 
-    // ── Phase C: upgrade checkout ────────────────────────────────────
+    // ── Upgrade checkout ─────────────────────────────────────────────
 
     /// <summary>
     /// Creates a checkout for the tier and returns the URL to open in the browser.
