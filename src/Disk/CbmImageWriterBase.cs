@@ -119,18 +119,18 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
 
     /// <summary>
     /// Writes the header's name/ID block: the 16-byte name, two $A0, the ID, $A0, the two DOS type
-    /// bytes (<paramref name="stuffToCopy"/>, <paramref name="twoA0Count"/>, e.g. '2' 'A') and four
+    /// bytes (<paramref name="dosType"/>, <paramref name="dosVersion"/>, e.g. '2' 'A') and four
     /// $A0. A 5-byte ID carries its own $A0 and DOS type and is written as given.
     /// </summary>
     protected static void WriteNameIdBlock(byte[] sector, int nameOff, int idOff, byte[] name, byte[] id,
-        int stuffToCopy, int twoA0Count)
+        int dosType, int dosVersion)
     {
         name.CopyTo(sector, nameOff);
         sector[nameOff + 16] = CbmFormatConstraints.NamePadding;
         sector[nameOff + 17] = CbmFormatConstraints.NamePadding;
         sector[idOff + 2] = CbmFormatConstraints.NamePadding;
-        sector[idOff + 3] = (byte)stuffToCopy;
-        sector[idOff + 4] = (byte)twoA0Count;
+        sector[idOff + 3] = (byte)dosType;
+        sector[idOff + 4] = (byte)dosVersion;
         id.CopyTo(sector, idOff);
         for (int i = 5; i < 9; i++) sector[idOff + i] = CbmFormatConstraints.NamePadding;
     }

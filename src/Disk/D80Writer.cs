@@ -82,7 +82,7 @@ public sealed class D80Writer : CbmImageWriterBase
         WriteNameIdBlock(header,
             nameOff: D80Image.HeaderDiskName, idOff: D80Image.HeaderDiskId,
             name: canonName, id: canonId,
-            stuffToCopy: Bam1Hi, twoA0Count: 0x43);
+            dosType: 0x32, dosVersion: 0x43);
         WriteSector(HeaderTrack, HeaderSector, header);
 
         // BAM1 (T38 S0) — covers tracks 1..50.
