@@ -10,15 +10,15 @@ namespace C64UManager.Core.Disk;
 /// </summary>
 public sealed class D82Writer : CbmImageWriterBase
 {
-    private const int headerTrack = 39;
-    private const int headerSector = 0;
-    private const int firstDir = 1;
-    private const int bamT = 38;
-    private static readonly int[] bamSectors = [0, 3, 6, 9];
-    private const int header = 0x100;
-    private const int pre = 6; // BAM byte 6 within each 256-byte BAM sector
-    private const int bTrack = 5;
-    private const int range = 50;
+    private const int HeaderTrack = D82Image.HeaderTrack;
+    private const int HeaderSector = D82Image.HeaderSector;
+    private const int FirstDir = D82Image.FirstDirSector;
+    private const int BamT = D82Image.BamTrack;
+    private static readonly int[] BamSectors = [D82Image.Bam1Sector, D82Image.Bam2Sector, D82Image.Bam3Sector, D82Image.Bam4Sector];
+    private const int SectorSize = 0x100;
+    private const int Pre = D82Image.BamPreamble; // BAM byte 6 within each 256-byte BAM sector
+    private const int BTrack = D82Image.BamBytesPerTrack;
+    private const int Range = D82Image.BamRangeSize;
     private readonly bool _hasErrorInfo;
 
     /// <summary>Opens an in-memory D82 image for editing.</summary>
@@ -27,100 +27,100 @@ public sealed class D82Writer : CbmImageWriterBase
     /// <summary>Builds a blank, formatted image in memory without touching the filesystem.</summary>
     public static D82Writer CreateBlank(ReadOnlySpan<byte> diskName, ReadOnlySpan<byte> diskId)
     {
-        var Writer = new D82Writer(new byte[D82Image.DataLength]);
-        Writer.Format(diskName.ToArray(), diskId.ToArray());
-        return Writer;
+        var writer = new D82Writer(new byte[D82Image.DataLength]);
+        writer.Format(diskName.ToArray(), diskId.ToArray());
+        return writer;
     }
 
     /// <summary>Total track count across both sides.</summary>
-    public override int TrackCount => 154;
+    public override int TrackCount => D82Image.TrackCountValue;
 
     protected override int SectorsInTrack(int track) => D82Image.SectorsForTrack(track);
     protected override int SectorOffset(int track, int sector) => D82Image.OffsetOf(track, sector);
     protected override string FormatLabel => "D82";
     protected override string FormatName => "8250";
-    protected override int DirTrack => headerTrack;
-    protected override int FirstDirSector => firstDir;
-    protected override (int Track, int Sector) HeaderLocation => (headerTrack, headerSector);
+    protected override int DirTrack => HeaderTrack;
+    protected override int FirstDirSector => FirstDir;
+    protected override (int Track, int Sector) HeaderLocation => (HeaderTrack, HeaderSector);
     protected override int HeaderNameOffset => D82Image.HeaderDiskName;
     protected override int HeaderIdOffset => D82Image.HeaderDiskId;
 
     public override void Format(byte[] diskName, byte[] diskId)
     {
-        byte[] Name = CbmFormatConstraints.CanonicaliseDiskName(diskName);
-        byte[] Id = CbmFormatConstraints.CanonicaliseDiskId(diskId);
+        byte[] canonName = CbmFormatConstraints.CanonicaliseDiskName(diskName);
+        byte[] canonId = CbmFormatConstraints.CanonicaliseDiskId(diskId);
 
         // Only the data area is cleared; the error tail, when present, is reset separately below.
         Array.Clear(Bytes, 0, D82Image.DataLength);
 
         if (_hasErrorInfo)
-            for (int I = 0; I < D82Image.TotalSectors; I++) Bytes[D82Image.DataLength + I] = 1;
+            for (int i = 0; i < D82Image.TotalSectors; i++) Bytes[D82Image.DataLength + i] = 1;
 
-        byte[] HeaderSector = new byte[header];
-        HeaderSector[0] = headerTrack;
-        HeaderSector[1] = firstDir;
+        byte[] header = new byte[SectorSize];
+        header[0] = HeaderTrack;
+        header[1] = FirstDir;
         // This byte is the same value Open checks as the DOS version byte at offset 2.
-        HeaderSector[2] = 0x43;
-        HeaderSector[4] = bamT;
-        HeaderSector[5] = (byte)bamSectors[0];
-        WriteNameIdBlock(HeaderSector, D82Image.HeaderDiskName, D82Image.HeaderDiskId,
-            Name, Id, range, 0x43);
-        WriteSector(headerTrack, headerSector, HeaderSector);
+        header[2] = 0x43;
+        header[4] = BamT;
+        header[5] = (byte)BamSectors[0];
+        WriteNameIdBlock(header, D82Image.HeaderDiskName, D82Image.HeaderDiskId,
+            canonName, canonId, 0x32, 0x43);
+        WriteSector(HeaderTrack, HeaderSector, header);
 
-        for (int I = 0; I < 4; I++)
+        for (int i = 0; i < 4; i++)
         {
-            byte[] Block = new byte[header];
+            byte[] block = new byte[SectorSize];
             // The first three BAM sectors link to the next BAM sector, and the last links back to
             // 39/0, so the chain is 38/0 → 38/3 → 38/6 → 38/9 → 39/0.
-            if (I < 3)
+            if (i < 3)
             {
-                Block[0] = bamT;
-                Block[1] = (byte)bamSectors[I + 1];
+                block[0] = BamT;
+                block[1] = (byte)BamSectors[i + 1];
             }
             else
             {
-                Block[0] = headerTrack;
-                Block[1] = 0;
+                block[0] = HeaderTrack;
+                block[1] = 0;
             }
-            Block[2] = 0x43;
-            Block[3] = 0xFF;
-            int Start = (I * range) + 1;
+            block[2] = 0x43;
+            block[3] = 0xFF;
+            int start = (i * Range) + 1;
             // The last range is capped at 154, so sector 9 covers tracks 151..154. Byte 5 holds
             // one past the last track, e.g. 51 for the first range.
-            int End = Math.Min((I + 1) * range, D82Image.TrackCountValue);
-            Block[4] = (byte)Start;
-            Block[5] = (byte)(End + 1);
-            for (int Trk = Start; Trk <= End; Trk++)
+            int end = Math.Min((i + 1) * Range, D82Image.TrackCountValue);
+            block[4] = (byte)start;
+            block[5] = (byte)(end + 1);
+            for (int trk = start; trk <= end; trk++)
             {
-                (int _, int TrackByte) = D82Image.BamLocation(Trk);
-                int Offset = pre + (TrackByte * bTrack);
+                (int _, int trackByte) = D82Image.BamLocation(trk);
+                int offset = Pre + (trackByte * BTrack);
                 // Every track starts fully free, including 38 and 39; those two are marked used by
                 // the allocation loops at the end.
-                WriteFreeBamEntry(Block, Offset, D82Image.SectorsForTrack(Trk), 4,
+                WriteFreeBamEntry(block, offset, D82Image.SectorsForTrack(trk), 4,
                     true);
             }
-            WriteSector(bamT, bamSectors[I], Block);
+            WriteSector(BamT, BamSectors[i], block);
         }
 
-        byte[] DirSec = new byte[header];
-        DirSec[0] = 0;
+        byte[] dirSec = new byte[SectorSize];
+        dirSec[0] = 0;
         // Track 0 with 0xFF ends the directory chain after this single empty sector.
-        DirSec[1] = 0xFF;
-        WriteSector(headerTrack, firstDir, DirSec);
+        dirSec[1] = 0xFF;
+        WriteSector(HeaderTrack, FirstDir, dirSec);
 
         // All of tracks 38 and 39 are reserved, not only the BAM and header sectors. This keeps
         // the BAM in line with the skipped tracks in CountFreeDataBlocks.
-        for (int I = 0; I < D82Image.SectorsForTrack(bamT); I++) AllocateSector(bamT, I);
-        for (int I = 0; I < D82Image.SectorsForTrack(headerTrack); I++) AllocateSector(headerTrack, I);
+        for (int i = 0; i < D82Image.SectorsForTrack(BamT); i++) AllocateSector(BamT, i);
+        for (int i = 0; i < D82Image.SectorsForTrack(HeaderTrack); i++) AllocateSector(HeaderTrack, i);
     }
 
     private protected override BamPos? LocateBam(int track)
     {
-        var (Sec, TrackByte) = D82Image.BamLocation(track);
-        int Base = pre + (TrackByte * bTrack);
-        // The bitmap starts one byte after the free count, which sits at Base. Both live in the
+        var (sec, trackByte) = D82Image.BamLocation(track);
+        int bamOffset = Pre + (trackByte * BTrack);
+        // The bitmap starts one byte after the free count, which sits at bamOffset. Both live in the
         // same BAM sector.
-        return new BamPos(bamT, Sec, Base + 1, bamT, Sec, Base);
+        return new BamPos(BamT, sec, bamOffset + 1, BamT, sec, bamOffset);
     }
 
     protected override (int Track, int Sector) AllocateNextDataSector(
@@ -129,30 +129,30 @@ public sealed class D82Writer : CbmImageWriterBase
         // The search moves outward from the directory track one step at a time, trying below
         // before above, so new data lands close to track 39. It throws only once every data track
         // is full.
-        for (int D = 1; D < D82Image.TrackCountValue; D++)
+        for (int d = 1; d < D82Image.TrackCountValue; d++)
         {
-            int[] Candidates = { headerTrack - D, headerTrack + D };
-            foreach (int T in Candidates)
-                if (T is >= 1 and <= D82Image.TrackCountValue && T != bamT && T != headerTrack)
-                    for (int S = 0; S < D82Image.SectorsForTrack(T); S++)
-                        if (IsSectorFree(T, S)) { AllocateSector(T, S); return (T, S); }
+            int[] candidates = { HeaderTrack - d, HeaderTrack + d };
+            foreach (int t in candidates)
+                if (t is >= 1 and <= D82Image.TrackCountValue && t != BamT && t != HeaderTrack)
+                    for (int s = 0; s < D82Image.SectorsForTrack(t); s++)
+                        if (IsSectorFree(t, s)) { AllocateSector(t, s); return (t, s); }
         }
         throw new CbmConstraintViolationException("No free sectors available.");
     }
 
     protected override int CountFreeDataBlocks()
     {
-        int Free = 0;
-        for (int Trk = 1; Trk <= D82Image.TrackCountValue; Trk++)
+        int free = 0;
+        for (int trk = 1; trk <= D82Image.TrackCountValue; trk++)
         {
             // Reserved tracks are left out, as allocation never uses them; D82Image counts track 38.
-            if (Trk == bamT || Trk == headerTrack) continue;
-            (int Sec, int TrackByte) = D82Image.BamLocation(Trk);
-            byte[] Rec = ReadSector(bamT, Sec);
-            int Byte = pre + (TrackByte * bTrack);
-            Free += Rec[Byte];
+            if (trk == BamT || trk == HeaderTrack) continue;
+            (int sec, int trackByte) = D82Image.BamLocation(trk);
+            byte[] rec = ReadSector(BamT, sec);
+            int offset = Pre + (trackByte * BTrack);
+            free += rec[offset];
         }
-        return Free;
+        return free;
     }
 
     protected override (int Track, int Sector, int Slot)? AllocateNewDirSector(
