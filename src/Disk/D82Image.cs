@@ -101,32 +101,32 @@ public sealed class D82Image : ICbmImage
         {
             // Throws on any length other than the two known sizes, so nothing below reads past the
             // data area or guesses at a partial image.
-            bool HasErrorInfo = ProbeSize(bytes.Length);
+            bool hasErrorInfo = ProbeSize(bytes.Length);
 
-            byte[] Header = ReadSector(bytes, HeaderTrack, HeaderSector);
-            byte VersionByte = Header[HeaderDosVersion];
+            byte[] header = ReadSector(bytes, HeaderTrack, HeaderSector);
+            byte versionByte = header[HeaderDosVersion];
             // Rejects the image before the directory or BAM are parsed, so a wrong format fails
             // early with a clear message.
-            if (VersionByte != (byte)'C')
-                throw new InvalidDataException($"D82 header byte $02 is 0x{VersionByte:X2}, expected 'C' (0x43).");
+            if (versionByte != (byte)'C')
+                throw new InvalidDataException($"D82 header byte $02 is 0x{versionByte:X2}, expected 'C' (0x43).");
 
             // The name is 16 bytes at offset 6 and the ID 5 bytes at offset 24; the raw bytes are
             // kept alongside the trimmed text so they can be written back unchanged.
-            byte[] DiskNameBytes = Header.AsSpan(HeaderDiskName, 16).ToArray();
-            byte[] DiskIdBytes = Header.AsSpan(HeaderDiskId, 5).ToArray();
+            byte[] diskNameBytes = header.AsSpan(HeaderDiskName, 16).ToArray();
+            byte[] diskIdBytes = header.AsSpan(HeaderDiskId, 5).ToArray();
 
-            string Name = Petscii.ToAsciiTrimmed(DiskNameBytes);
-            string Id = Petscii.ToAsciiTrimmed(DiskIdBytes);
+            string name = Petscii.ToAsciiTrimmed(diskNameBytes);
+            string id = Petscii.ToAsciiTrimmed(diskIdBytes);
 
-            IReadOnlyList<CbmEntry> Entries = ParseDirectory(bytes);
-            int BlocksFree = ComputeBlocksFree(bytes);
+            IReadOnlyList<CbmEntry> entries = ParseDirectory(bytes);
+            int blocksFree = ComputeBlocksFree(bytes);
 
-            IReadOnlyList<byte>? ErrorMap = null;
-            if (HasErrorInfo)
-                ErrorMap = new ArraySegment<byte>(bytes, DataLength, TotalSectors).ToArray();
+            IReadOnlyList<byte>? errorMap = null;
+            if (hasErrorInfo)
+                errorMap = new ArraySegment<byte>(bytes, DataLength, TotalSectors).ToArray();
 
-            return new D82Image(bytes, Name, Id, DiskNameBytes,
-                DiskIdBytes, VersionByte, BlocksFree, Entries, ErrorMap);
+            return new D82Image(bytes, name, id, diskNameBytes,
+                diskIdBytes, versionByte, blocksFree, entries, errorMap);
         }
 
     /// <summary>Validates the image size and reports whether the trailing error map is present.</summary>
@@ -155,8 +155,8 @@ public sealed class D82Image : ICbmImage
             // this as a bounds check.
             if (track is < 1 or > 154) return 0;
             // Side two (78..154) folds onto 1..77, e.g. track 116 becomes 39 and has 29 sectors.
-            int NormalizedTrack = track <= 77 ? track : track - 77;
-            return NormalizedTrack switch
+            int normalizedTrack = track <= 77 ? track : track - 77;
+            return normalizedTrack switch
             {
                 <= 39 => 29,
                 <= 53 => 27,
@@ -170,11 +170,11 @@ public sealed class D82Image : ICbmImage
         {
             // Each BAM sector covers 50 tracks. Track 120 gives range 2 and index 19, which maps
             // to BAM sector 6 at byte 6 + 19×5 = 101.
-            int RangeIndex = (track - 1) / BamRangeSize;
-            int TrackInRange = (track - 1) % BamRangeSize;
+            int rangeIndex = (track - 1) / BamRangeSize;
+            int trackInRange = (track - 1) % BamRangeSize;
             // Ranges 3 and above all fall to sector 9; at most 154 tracks gives range index 3, so
             // tracks 151..154 land there.
-            int BamSectorIndex = RangeIndex switch
+            int bamSectorIndex = rangeIndex switch
             {
                 0 => 0,
                 1 => 3,
@@ -183,7 +183,7 @@ public sealed class D82Image : ICbmImage
             };
             // The second value is a track index within the range, not a byte offset; callers
             // multiply it by BamBytesPerTrack and add BamPreamble.
-            return (BamSectorIndex, TrackInRange);
+            return (bamSectorIndex, trackInRange);
         }
 
     internal static IReadOnlyList<CbmEntry> ParseDirectory(byte[] bytes)
@@ -194,20 +194,20 @@ public sealed class D82Image : ICbmImage
 
     private static int ComputeBlocksFree(byte[] bytes)
         {
-            int Free = 0;
-            for (int Track = 1; Track <= TrackCountValue; Track++)
+            int free = 0;
+            for (int track = 1; track <= TrackCountValue; track++)
             {
                 // Track 39 is skipped because it holds the header/directory; track 38 holds files
                 // too, its BAM sectors' bits are clear.
-                if (Track == HeaderTrack) continue; // header sector is reserved
-                (int BamSector, int ByteOffset) = BamLocation(Track);
-                byte[] Sector = ReadSector(bytes, BamTrack, BamSector);
-                int Offset = BamPreamble + (ByteOffset * BamBytesPerTrack);
+                if (track == HeaderTrack) continue; // header sector is reserved
+                (int bamSector, int byteOffset) = BamLocation(track);
+                byte[] sector = ReadSector(bytes, BamTrack, bamSector);
+                int offset = BamPreamble + (byteOffset * BamBytesPerTrack);
                 // Only the stored free count (the first of the five bytes) is summed; the bitmap
                 // bytes are not checked here.
-                Free += Sector[Offset];
+                free += sector[offset];
             }
-            return Free;
+            return free;
         }
 
     internal static byte[] ReadSector(byte[] bytes, int track, int sector)
@@ -222,15 +222,15 @@ public sealed class D82Image : ICbmImage
         {
             // Index 0 is unused so tracks can index directly; e.g. track 2 starts at 29 × 256 =
             // 7424.
-            int[] Offsets = new int[TrackCountValue + 1];
-            int Acc = 0;
-            for (int T = 1; T <= TrackCountValue; T++)
+            int[] offsets = new int[TrackCountValue + 1];
+            int acc = 0;
+            for (int t = 1; t <= TrackCountValue; t++)
             {
-                Offsets[T] = Acc;
+                offsets[t] = acc;
                 // The offsets run on across the side boundary, so track 78 starts right after
                 // track 77 at 2083 × 256 = 533 248.
-                Acc += SectorsForTrack(T) * 256;
+                acc += SectorsForTrack(t) * 256;
             }
-            return Offsets;
+            return offsets;
         }
 }

@@ -51,45 +51,45 @@ public static class DiskValidator
     /// </summary>
     public static Report Validate(ICbmImage image)
     {
-        var Issues = new List<Issue>();
+        var issues = new List<Issue>();
 
         // BAM consistency on D64 images: each track's free-count must match
         // the number of free bits in its bitmap.
         if (image is D64Image d64)
         {
-            CheckD64BamConsistency(d64, Issues);
+            CheckD64BamConsistency(d64, issues);
         }
 
         // Surface every non-fatal recovery the D64 reader had to make
         // as an error-level issue.
-        if (image is D64Image d64WithWarnings && d64WithWarnings.RecoveryWarnings is { Count: > 0 } Warnings)
-            foreach (string Warning in Warnings)
-                Issues.Add(new Issue("error", "", $"Recovery: {Warning}"));
+        if (image is D64Image d64WithWarnings && d64WithWarnings.RecoveryWarnings is { Count: > 0 } warnings)
+            foreach (string warning in warnings)
+                issues.Add(new Issue("error", "", $"Recovery: {warning}"));
 
         // Cross-link detection: two entries pointing at the same start sector
         // means at least one chain leads into the other.
-        foreach (var Dup in image.Entries
+        foreach (var dup in image.Entries
             .Where(e => e.StartTrack != 0 && e.Type is not (CbmFileType.REL or CbmFileType.CBM or CbmFileType.DEL))
             .GroupBy(e => (e.StartTrack, e.StartSector))
             .Where(g => g.Count() > 1))
         {
-            string Names = string.Join(", ", Dup.Select(e => $"\"{e.Name}\""));
-            Issues.Add(new Issue("error", "",
-                $"Cross-link at T{Dup.Key.StartTrack}/S{Dup.Key.StartSector}: {Names} share the same start sector."));
+            string names = string.Join(", ", dup.Select(e => $"\"{e.Name}\""));
+            issues.Add(new Issue("error", "",
+                $"Cross-link at T{dup.Key.StartTrack}/S{dup.Key.StartSector}: {names} share the same start sector."));
         }
 
-        foreach (CbmEntry E in image.Entries)
+        foreach (CbmEntry entry in image.Entries)
         {
-            if (E.Type is CbmFileType.REL or CbmFileType.CBM or CbmFileType.DEL)
+            if (entry.Type is CbmFileType.REL or CbmFileType.CBM or CbmFileType.DEL)
                 continue;
 
-            if (E.StartTrack == 0)
+            if (entry.StartTrack == 0)
             {
                 // Chainless entry — T = 00 orphan, surfaced as a warning
                 // when the directory still claims blocks for it.
-                if (E.SizeBlocks > 0)
-                    Issues.Add(new Issue("warn", E.Name,
-                        $"No data chain (T/S=0/0) but dir-size = {E.SizeBlocks}: chainless art-entry?"));
+                if (entry.SizeBlocks > 0)
+                    issues.Add(new Issue("warn", entry.Name,
+                        $"No data chain (T/S=0/0) but dir-size = {entry.SizeBlocks}: chainless art-entry?"));
                 continue;
             }
 
@@ -97,25 +97,25 @@ public static class DiskValidator
             // carries on with the rest.
             try
             {
-                var Data = image.ReadFile(E);
+                var data = image.ReadFile(entry);
                 // Each block carries 254 data bytes, so 255 bytes need 2 blocks. An empty file
                 // still takes one block.
-                int ActualBlocks = Data.Length == 0 ? 1 : (Data.Length + 253) / 254;
+                int actualBlocks = data.Length == 0 ? 1 : (data.Length + 253) / 254;
                 // A GEOS file's count also holds its info sector; a VLIR file's holds its index
                 // sector and the blocks of every record.
-                if (E.GeosStructure == GeosFileStructure.SplitFile)
-                    ActualBlocks = 1 + image.ReadVlirRecords(E).Sum(r => (r.Length + 253) / 254);
-                if (E.IsGeos) ActualBlocks++;
-                if (ActualBlocks != E.SizeBlocks)
-                    Issues.Add(new Issue("warn", E.Name, $"Block-count mismatch: dir zegt {E.SizeBlocks}, chain levert {ActualBlocks}."));
+                if (entry.GeosStructure == GeosFileStructure.SplitFile)
+                    actualBlocks = 1 + image.ReadVlirRecords(entry).Sum(r => (r.Length + 253) / 254);
+                if (entry.IsGeos) actualBlocks++;
+                if (actualBlocks != entry.SizeBlocks)
+                    issues.Add(new Issue("warn", entry.Name, $"Block-count mismatch: dir zegt {entry.SizeBlocks}, chain levert {actualBlocks}."));
             }
             catch (InvalidDataException ex)
             {
-                Issues.Add(new Issue("error", E.Name, ex.Message));
+                issues.Add(new Issue("error", entry.Name, ex.Message));
             }
         }
 
-        return new Report(Issues);
+        return new Report(issues);
     }
 
     /// <summary>
@@ -125,54 +125,54 @@ public static class DiskValidator
     /// </summary>
     private static void CheckD64BamConsistency(D64Image image, List<Issue> issues)
     {
-        byte[] Bam = image.ReadRawSector(track: 18, sector: 0);
-        D64BamOffsets Off = D64DosVariantOffsets.For(image.Variant);
+        byte[] bam = image.ReadRawSector(track: 18, sector: 0);
+        D64BamOffsets off = D64DosVariantOffsets.For(image.Variant);
 
-        for (int Track = 1; Track <= 35; Track++)
+        for (int track = 1; track <= 35; track++)
         {
-            int Sectors = SectorsForD64Track(Track);
+            int sectors = SectorsForD64Track(track);
             // The standard D64 BAM uses four bytes per track starting at offset 4, so track 35
             // sits at offset 140.
-            int BamOffset = 4 + ((Track - 1) * 4);
-            CheckBamEntry(Bam, BamOffset, Sectors, $"track {Track}", issues);
+            int bamOffset = 4 + ((track - 1) * 4);
+            CheckBamEntry(bam, bamOffset, sectors, $"track {track}", issues);
         }
 
         // Extended BAM (when present) covers tracks 36 onward.
-        if (Off.ExtBitMap != 0)
+        if (off.ExtBitMap != 0)
         {
-            for (int I = 0; I < Off.ExtBitMapEntries; I++)
+            for (int i = 0; i < off.ExtBitMapEntries; i++)
             {
-                int Track = 36 + I;
+                int track = 36 + i;
                 // Extended tracks always use 17 sectors here, matching the outer tracks of a
                 // 35-track disk.
-                CheckBamEntry(Bam, Off.ExtBitMap + (I * 4), 17, $"track {Track}", issues);
+                CheckBamEntry(bam, off.ExtBitMap + (i * 4), 17, $"track {track}", issues);
             }
         }
     }
 
     private static void CheckBamEntry(byte[] bam, int offset, int sectorsPerTrack, string trackLabel, List<Issue> issues)
     {
-        byte Stored = bam[offset];
+        byte stored = bam[offset];
         // When the count is impossible the bitmap is not compared, so a single track raises only
         // one warning.
-        if (Stored > sectorsPerTrack)
+        if (stored > sectorsPerTrack)
         {
             issues.Add(new Issue("warn", "",
-                $"BAM {trackLabel}: free-count {Stored} exceeds sector count {sectorsPerTrack}."));
+                $"BAM {trackLabel}: free-count {stored} exceeds sector count {sectorsPerTrack}."));
             return;
         }
 
         // The three bitmap bytes are stored low byte first, and a set bit means the sector is
         // free.
-        int Mask = bam[offset + 1] | (bam[offset + 2] << 8) | (bam[offset + 3] << 16);
+        int mask = bam[offset + 1] | (bam[offset + 2] << 8) | (bam[offset + 3] << 16);
         // Only the `sectorsPerTrack` low bits are meaningful — bits above stand
         // for sectors that don't exist on this track.
-        uint UsableBits = sectorsPerTrack >= 24 ? 0x00FFFFFFu : (1u << sectorsPerTrack) - 1u;
-        int PopCount = System.Numerics.BitOperations.PopCount((uint)Mask & UsableBits);
-        if (PopCount != Stored)
+        uint usableBits = sectorsPerTrack >= 24 ? 0x00FFFFFFu : (1u << sectorsPerTrack) - 1u;
+        int popCount = System.Numerics.BitOperations.PopCount((uint)mask & usableBits);
+        if (popCount != stored)
         {
             issues.Add(new Issue("warn", "",
-                $"BAM {trackLabel}: free-count says {Stored} but bitmap shows {PopCount} free sectors."));
+                $"BAM {trackLabel}: free-count says {stored} but bitmap shows {popCount} free sectors."));
         }
     }
 
