@@ -5,7 +5,7 @@ using C64UManager.Core.Disk;
 
 namespace C64UManager.Core.DirArt;
 
-/// <summary>Shipped DirArt glyph-groups, per docs/DirArtBuilder-Spec.md §3.2 (stamp UX A2).</summary>
+/// <summary>Shipped DirArt glyph-groups, per docs/DirArtBuilder-Spec.md §3.2.</summary>
 public static class BuiltInDirArtPresets
 {
     private const byte Hyphen = 45;

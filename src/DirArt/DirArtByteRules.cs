@@ -29,7 +29,7 @@ public static class DirArtByteRules
     {
         for (var i = nameBytes.Length - 1; i >= 0; i--)
         {
-            if (nameBytes[i] != 160)
+            if (nameBytes[i] != DirArtCanvas.Empty)
             {
                 return i;
             }
@@ -46,7 +46,7 @@ public static class DirArtByteRules
             return false;
         }
 
-        if (nameBytes[index] != 160)
+        if (nameBytes[index] != DirArtCanvas.Empty)
         {
             return false;
         }
@@ -67,7 +67,7 @@ public static class DirArtByteRules
             return IllegalSubstitute;
         }
 
-        if (isInterior && value == 160)
+        if (isInterior && value == DirArtCanvas.Empty)
         {
             return InteriorPaddingSubstitute;
         }

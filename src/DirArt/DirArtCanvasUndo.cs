@@ -34,7 +34,7 @@ public sealed class DirArtCanvasUndo
     /// <summary>Fires on every mutation of the stack (push, undo step, redo step, clear). The canvas does
     /// NOT hold the undo stack, so its own NotifyEdited never fires for stack changes — edit hosts subscribe
     /// to this to refresh dirty/status and re-evaluate command availability.
-    /// (M-1.2b-SaveOrch)</summary>
+    /// </summary>
     public event System.Action? Changed;
 
     public bool CanUndo => _index > 0;
@@ -71,7 +71,7 @@ public sealed class DirArtCanvasUndo
     }
 
     /// <summary>Records a forward op the CALLER already applied through <see cref="DirArtCanvas"/>' mutators.
-    /// (M-1.2b-SaveOrch)</summary>
+    /// </summary>
     public void RecordApplied(DirArtCanvas canvas, IReadOnlyList<CellWrite> writes, IReadOnlyList<byte> priors)
     {
         ArgumentNullException.ThrowIfNull(canvas);
@@ -145,7 +145,7 @@ public sealed class DirArtCanvasUndo
         public abstract void Redo(DirArtCanvas canvas);
     }
 
-    /// <summary>A single-cell write (rounded corners) or a batch (glyph apply at M7.2).</summary>
+    /// <summary>A single-cell write (rounded corners) or a batch (glyph apply).</summary>
     private sealed class CellEntry : Entry
     {
         private readonly CellWrite[] _forward;

@@ -4,7 +4,7 @@ using C64UManager.Core.Disk;
 namespace C64UManager.Core.DirArt;
 
 /// <summary>
-/// ROM-derived glyph weights for the frame⇄border-graphics tools (M7.1b).
+/// ROM-derived glyph weights for the frame⇄border-graphics tools.
 ///
 /// Derived FROM the ROM bank, never hardcoded. Every key is re-keyed through the shared
 /// <see cref="C64UManager.Core.Disk.Petscii.ToScreenCodes"/> path before any ROM byte is read, so a raw

@@ -35,22 +35,22 @@ public static class DirArtShapes
         (int r0, int c0, int r1, int c1) = Normalise(startRow, startCol, endRow, endCol);
         List<CellWrite> writes = new();
 
-        bool single = r0 == r1, narrow = c0 == c1;
+        bool singleRow = r0 == r1, singleColumn = c0 == c1;
 
-        if (single && narrow)
+        if (singleRow && singleColumn)
         {
             // A one-cell drag still needs a visible mark, so it uses the top-left corner glyph.
             Add(writes, r0, c0, style.TopLeft, rowCount);
             return writes;
         }
 
-        if (single)
+        if (singleRow)
         {
             for (int c = c0; c <= c1; c++) Add(writes, r0, c, style.Horizontal, rowCount);
             return writes;
         }
 
-        if (narrow)
+        if (singleColumn)
         {
             for (int r = r0; r <= r1; r++) Add(writes, r, c0, style.Vertical, rowCount);
             return writes;
@@ -200,7 +200,7 @@ public static class DirArtShapes
         ArgumentNullException.ThrowIfNull(readCell);
 
         if (startRow < 0 || startRow >= rowCount) return Array.Empty<CellWrite>();
-        if (startCol < 0 || startCol >= 16) return Array.Empty<CellWrite>();
+        if (startCol < 0 || startCol >= DirArtCanvas.Width) return Array.Empty<CellWrite>();
 
         byte target = readCell(startRow, startCol);
         // The seed already holds the fill byte, so filling would change nothing.
@@ -212,7 +212,7 @@ public static class DirArtShapes
         void Visit(int nr, int nc)
         {
             if (nr < 0 || nr >= rowCount) return;
-            if (nc < 0 || nc >= 16) return;
+            if (nc < 0 || nc >= DirArtCanvas.Width) return;
             // The visited check comes before readCell, so each cell is read at most once per
             // neighbour test. It also stops the queue revisiting cells, which bounds the loop to
             // rowCount * 16 cells.
@@ -440,9 +440,9 @@ public static class DirArtShapes
         {
             var (r1, c1) = anchors[i];
 
-            int d1 = Math.Abs(r1 - r0), d2 = Math.Abs(c1 - c0);
+            int dRow = Math.Abs(r1 - r0), dCol = Math.Abs(c1 - c0);
 
-            if (IsDiagonalSnap(d1, d2))
+            if (IsDiagonalSnap(dRow, dCol))
             {
                 foreach (CellWrite write in Line(r0, c0, r1, c1, rowCount))
                 {
@@ -457,7 +457,7 @@ public static class DirArtShapes
             {
                 Dictionary<(int Row, int Col), LineEdge> edges = new();
 
-                if (d2 >= d1)
+                if (dCol >= dRow)
                     AddHorizontalEdges(edges, r0, Math.Min(c0, c1), Math.Max(c0, c1), rowCount);
                 else
                     AddVerticalEdges(edges, c0, Math.Min(r0, r1), Math.Max(r0, r1), rowCount);
@@ -485,7 +485,7 @@ public static class DirArtShapes
                 if (fresh)
                 {
                     // An existing diagonal under the cell is merged in.
-                    if (readCell(row, col) is var glyph && LineGlyphTable.ToDiagonalMask(glyph) is { } existingDiag)
+                    if (LineGlyphTable.ToDiagonalMask(readCell(row, col)) is { } existingDiag)
                         joined |= existingDiag;
                 }
 
@@ -543,7 +543,7 @@ public static class DirArtShapes
         // The edited area is rowCount rows by 16 columns. Writes outside it are dropped silently
         // rather than rejected.
         if (row < 0 || row >= rowCount) return;
-        if (col < 0 || col >= 16) return;
+        if (col < 0 || col >= DirArtCanvas.Width) return;
         writes.Add(new CellWrite(row, col, value));
     }
 
@@ -554,7 +554,7 @@ public static class DirArtShapes
     private static void AddEdges(Dictionary<(int Row, int Col), LineEdge> cells, int row, int col, LineEdge edges, int rowCount)
     {
         if (row < 0 || row >= rowCount) return;
-        if (col < 0 || col >= 16) return;
+        if (col < 0 || col >= DirArtCanvas.Width) return;
         // TryGetValue leaves existing as None when the cell is absent, so the OR also covers first
         // touches.
         cells.TryGetValue((row, col), out LineEdge existing);
@@ -636,7 +636,7 @@ public static class DirArtShapes
     private static LineEdge PruneUnsupported(LineEdge existing, int row, int col, int rowCount, Func<int, int, LineEdge> supportAt)
     {
         // Off-area neighbours are answered here, so supportAt is never called out of range.
-        LineEdge SupportAt(int nr, int nc) => nr < 0 || nr >= rowCount || nc < 0 || nc >= 16
+        LineEdge SupportAt(int nr, int nc) => nr < 0 || nr >= rowCount || nc < 0 || nc >= DirArtCanvas.Width
             ? LineEdge.None
             : supportAt(nr, nc);
 

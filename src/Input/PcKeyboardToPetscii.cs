@@ -23,12 +23,11 @@ public static class PcKeyboardToPetscii
             // Letters map to 0x41, 0xC1 with Shift, or 0xA1 with graphics shift. Example: Shift+C
             // gives 0xC3.
             int offset = key - PcKey.A;
-            byte b = graphicsShift
+            return graphicsShift
                 ? (byte)(0xA1 + offset)
                 : shift
                     ? (byte)(0xC1 + offset)
                     : (byte)(0x41 + offset);
-            return b;
         }
 
         if (key >= PcKey.Digit0 && key <= PcKey.Digit9)
