@@ -38,7 +38,7 @@ public static class DirArtGlyphWeights
             var offset = screenCodes[i] * GlyphSize;
             var pop = 0;
             // Weight is the number of lit pixels, 0 to 64; a fully solid glyph scores 64.
-            for (var row = 0; row < GlyphSize; row++) pop += System.Numerics.BitOperations.PopCount((uint)romBank[offset + row]);
+            for (var row = 0; row < GlyphSize; row++) pop += System.Numerics.BitOperations.PopCount(romBank[offset + row]);
             weights[i] = pop;
         }
         return weights;

@@ -121,7 +121,7 @@ internal static class CbmDirectoryReader
                     Type: type,
                     StartTrack: startTrack,
                     StartSector: startSector,
-                    SizeBlocks: (int)data[o + 30] | ((int)data[o + 31] << 8),
+                    SizeBlocks: data[o + 30] | (data[o + 31] << 8),
                     Locked: locked,
                     Closed: closed,
                     Replacement: replacing,

@@ -109,7 +109,7 @@ public sealed class DnpWriter : CbmImageWriterBase
 
         // Header sector (T1 S1).
         var header = new byte[Sectors];
-        header[0] = (byte)HeaderT;
+        header[0] = HeaderT;
         header[1] = (byte)_firstDirSector;
         header[2] = (byte)'H';
         header[3] = 0;
@@ -118,8 +118,8 @@ public sealed class DnpWriter : CbmImageWriterBase
         WriteNameIdBlock(header, DnpImage.HeaderDiskName, DnpImage.HeaderDiskId, canonName, canonId, 0x31, 0x48);
         header[31] = 0;
         // $20-$26: the header's own T/S; the parent header and the entry in it stay 0/0 and 0/0/0.
-        header[0x20] = (byte)HeaderT;
-        header[0x21] = (byte)HeaderS;
+        header[0x20] = HeaderT;
+        header[0x21] = HeaderS;
         WriteSector(HeaderT, HeaderS, header);
 
         // The BAM's own header in T1 S2: 'H', its complement, the ID, $C0 and the last track.
@@ -135,7 +135,7 @@ public sealed class DnpWriter : CbmImageWriterBase
         // First directory sector.
         var dir = new byte[Sectors];
         dir[0] = 0x00;
-        dir[1] = (byte)0xFF;
+        dir[1] = 0xFF;
         // Link $00/$FF marks this as the last sector of the chain.
         WriteSector(HeaderT, _firstDirSector, dir);
 

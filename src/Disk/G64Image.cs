@@ -60,8 +60,7 @@ public sealed class G64Image
         // Each track block's 2-byte length prefix is checked against this limit.
         int maxTrackSize = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(10, 2));
 
-        const int hdrLen = 12;
-        int tableOffset = hdrLen;
+        int tableOffset = HeaderLength;
         // The track-offset table and speed table are both 4 bytes per halftrack and sit back to
         // back straight after the 12-byte header.
         int speedTableOffset = tableOffset + halftrackCount * 4;
@@ -69,13 +68,13 @@ public sealed class G64Image
         if (speedTableOffset + halftrackCount * 4 > bytes.Length)
             throw new InvalidDataException("G64 truncated: track + speed tables would run past end of file.");
 
-        var tracks = new List<G64Track>((int)halftrackCount);
+        var tracks = new List<G64Track>(halftrackCount);
         for (int i = 0; i < halftrackCount; i++)
         {
             int trackOffset = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(tableOffset + i * 4, 4));
             uint rawSpeed = BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(speedTableOffset + i * 4, 4));
             // Values 0..3 are speed zones; anything larger is kept as null rather than rejected.
-            int? speedZone = rawSpeed <= 3 ? (int)rawSpeed : (int?)null;
+            int? speedZone = rawSpeed <= 3 ? (int)rawSpeed : null;
 
             int dataLen = 0;
             // An offset of 0 means the halftrack holds no data, and its length stays 0.

@@ -64,10 +64,10 @@ public static class MusPrgBuilder
         scaffold.CopyTo(prg, 0);
         // Offsets in the file are the address minus the $0801 load address, plus 2 for the
         // load-address bytes. So $0A00 is at 0x201 and $0C00 at 0x401.
-        infoText.CopyTo(prg, 0x201);
+        infoText.CopyTo(prg, InfoTextAddr - Load + 2);
         // The table can be 1 + 26*38 = 989 bytes, which fits under LyricsMax and ends before
         // $1000.
-        lyrics.CopyTo(prg, 0x401);
+        lyrics.CopyTo(prg, LyricsAddr - Load + 2);
         // The song is appended after the scaffold without its load address, so the scaffold length
         // sets where it lands in memory.
         mus2.CopyTo(prg.AsSpan(scaffold.Length));

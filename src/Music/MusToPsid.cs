@@ -37,7 +37,7 @@ public static class MusToPsid
         h[2] = (byte)'I';
         h[3] = (byte)'D';
         BinaryPrimitives.WriteUInt16BigEndian(h[0x04..0x06], 0x0002);             // PSID v2
-        BinaryPrimitives.WriteUInt16BigEndian(h[0x06..0x08], (ushort)HeaderSize);
+        BinaryPrimitives.WriteUInt16BigEndian(h[0x06..0x08], HeaderSize);
         BinaryPrimitives.WriteUInt16BigEndian(h[0x0E..0x10], 0x0001);             // song count
         BinaryPrimitives.WriteUInt16BigEndian(h[0x10..0x12], 0x0001);             // start song
         // Each text field covers 32 bytes, at 0x16, 0x36 and 0x56.

@@ -74,7 +74,7 @@ public sealed class Rp9Manifest
         // skipped.
         var publishers = ParseEntities(desc, "publisher");
 
-        var m = new Rp9Manifest
+        return new Rp9Manifest
         {
             Title = desc?.Element(Ns + "title")?.Value.Trim(),
             Year = desc?.Element(Ns + "year")?.Value.Trim(),
@@ -97,7 +97,6 @@ public sealed class Rp9Manifest
             Media = ParseMedia(media),
             Extras = ParseExtras(extras),
         };
-        return m;
     }
 
     // ---------- helpers ----------
@@ -162,7 +161,7 @@ public sealed class Rp9Manifest
     }
 
     private static int? ParseIntOrNull(string? s)
-        => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : (int?)null;
+        => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : null;
 
     /// <summary>
     /// Only "true" in any case, with surrounding whitespace, gives true; "1", "yes" or a missing
