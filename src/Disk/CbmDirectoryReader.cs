@@ -99,8 +99,8 @@ internal static class CbmDirectoryReader
                 // Own a copy of the 16 name bytes so later writes to the sector
                 // buffer don't change the entry's name.
                 byte[] ownedNameBytes = nameBytes.ToArray();
-                byte recordLo = data[o + 21];   // REL only
-                byte recordHi = data[o + 22];   // REL only
+                byte relSideTrack = data[o + 21];  // REL only
+                byte relSideSector = data[o + 22]; // REL only
                 byte recordLen = data[o + 23];  // REL only
 
                 // GEOS entries carry a non-zero GEOS file type at offset 24.
@@ -126,8 +126,8 @@ internal static class CbmDirectoryReader
                     Closed: closed,
                     Replacement: replacing,
                     RelRecordLength: type == CbmFileType.REL ? recordLen : 0,
-                    RelSideTrack: type == CbmFileType.REL ? recordLo : 0,
-                    RelSideSector: type == CbmFileType.REL ? recordHi : 0)
+                    RelSideTrack: type == CbmFileType.REL ? relSideTrack : 0,
+                    RelSideSector: type == CbmFileType.REL ? relSideSector : 0)
                 {
                     DirLocation = dirLoc,
                     CurrentIndex = entryIndex,

@@ -148,8 +148,7 @@ internal static class CbmDirectoryWriter
         bool locked)
     {
         var canonName = CbmFormatConstraints.CanonicaliseFileName(name, byteExact);
-        var slot = FindOrAllocateDirSlot(geometry, dirTrack, dirSector);
-        var (dt, ds, de) = slot;
+        var (dt, ds, de) = FindOrAllocateDirSlot(geometry, dirTrack, dirSector);
 
         var dirData = geometry.ReadSector(dt, ds);
         int off = de * DirEntrySize;
@@ -271,12 +270,12 @@ internal static class CbmDirectoryWriter
                 "Entry '" + entry.Name + "' not found in directory.");
 
         var (t, s, e) = loc;
-        var dev = geometry.ReadSector(t, s);
+        var dirData = geometry.ReadSector(t, s);
         int off = e * DirEntrySize;
         // Preserve the locked (0x40) and closed (0x80) high bits; replace the
         // low three bits only.
-        dev[off + 2] = (byte)((dev[off + 2] & ~0x07) | ((byte)newType & 0x07));
-        geometry.WriteSector(t, s, dev);
+        dirData[off + 2] = (byte)((dirData[off + 2] & ~0x07) | ((byte)newType & 0x07));
+        geometry.WriteSector(t, s, dirData);
     }
 
     /// <summary>
@@ -299,11 +298,11 @@ internal static class CbmDirectoryWriter
                 "Entry '" + entry.Name + "' not found in directory.");
 
         var (t, s, e) = loc;
-        var dev = geometry.ReadSector(t, s);
+        var dirData = geometry.ReadSector(t, s);
         int off = e * DirEntrySize;
-        dev[off + 30] = (byte)(blocks & 0xFF);
-        dev[off + 31] = (byte)((blocks >> 8) & 0xFF);
-        geometry.WriteSector(t, s, dev);
+        dirData[off + 30] = (byte)(blocks & 0xFF);
+        dirData[off + 31] = (byte)((blocks >> 8) & 0xFF);
+        geometry.WriteSector(t, s, dirData);
     }
 
     /// <summary>
@@ -323,16 +322,16 @@ internal static class CbmDirectoryWriter
             entry.StartTrack, entry.StartSector, geometry.ReadSector);
 
         var (t, s, e) = loc;
-        var dev = geometry.ReadSector(t, s);
+        var dirData = geometry.ReadSector(t, s);
         int off = e * DirEntrySize;
         byte lo = (byte)(counted & 0xFF);
         byte hi = (byte)((counted >> 8) & 0xFF);
         // The sector is rewritten only when the stored count differs.
-        if (dev[off + 30] != lo || dev[off + 31] != hi)
+        if (dirData[off + 30] != lo || dirData[off + 31] != hi)
         {
-            dev[off + 30] = lo;
-            dev[off + 31] = hi;
-            geometry.WriteSector(t, s, dev);
+            dirData[off + 30] = lo;
+            dirData[off + 31] = hi;
+            geometry.WriteSector(t, s, dirData);
         }
         return counted;
     }
@@ -443,8 +442,7 @@ internal static class CbmDirectoryWriter
             {
                 if (SlotHolds(data, i * DirEntrySize, entry)) return (t, s, i);
             }
-            byte nextT = data[0], nextS = data[1];
-            t = nextT; s = nextS;
+            t = data[0]; s = data[1];
         }
         return null;
     }
@@ -489,8 +487,7 @@ internal static class CbmDirectoryWriter
                 throw new CbmConstraintViolationException(
                     "A file named '" + Petscii.ToAsciiTrimmed(canonName) + "' already exists.");
             }
-            byte nextT = data[0], nextS = data[1];
-            t = nextT; s = nextS;
+            t = data[0]; s = data[1];
         }
     }
 }

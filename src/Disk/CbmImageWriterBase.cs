@@ -225,7 +225,7 @@ public abstract class CbmImageWriterBase : ICbmImageWriter, ICbmDiskGeometry
     (int track, int sector) ICbmDiskGeometry.AllocateNextDataSector(int? preferTrack, int? lastSector)
         => AllocateNextDataSector(preferTrack, lastSector);
     int ICbmDiskGeometry.CountFreeDataBlocks() => CountFreeDataBlocks();
-    (int track, int sector, int offset)? ICbmDiskGeometry.AllocateNewDirSector(int prevTrack, int prevSector)
+    (int track, int sector, int slot)? ICbmDiskGeometry.AllocateNewDirSector(int prevTrack, int prevSector)
         => AllocateNewDirSector(prevTrack, prevSector);
     void ICbmDiskGeometry.OnNewDirEntry(byte[] dirSector, int slotOffset) => OnNewDirEntry(dirSector, slotOffset);
 }

@@ -27,8 +27,7 @@ public static class D64DosVariantDetector
         // Prologic: VersionFlag at byte 2 is printable 'P'.
         if (bam[2] == (byte)'P')
         {
-            var cands = new[] { D64DosVariant.Prologic40 };
-            return new D64DosVariantResult(D64DosVariant.Prologic40, cands);
+            return new D64DosVariantResult(D64DosVariant.Prologic40, new[] { D64DosVariant.Prologic40 });
         }
 
         // Prologic is probed again because a 'P' at byte 2 is not the only way its layout can show

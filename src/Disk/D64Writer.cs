@@ -33,11 +33,11 @@ public sealed class D64Writer : CbmImageWriterBase
         var (tracks, hasErr) = D64Image.ProbeSize(bytes.Length);
         // Auto-detect the DOS variant from the image itself; if nothing is detected,
         // fall back to the track-count default.
-        var sig = new byte[256];
+        var bam = new byte[256];
         // Track 18 sector 0 holds the header and BAM. Its offset is the sum of the sizes of tracks
         // 1-17, which is 17 * 21 * 256 = 91392.
-        Array.Copy(bytes, TrackOffset(DirT), sig, 0, 256);
-        var detected = D64DosVariantDetector.Detect(sig, tracks);
+        Array.Copy(bytes, TrackOffset(DirT), bam, 0, 256);
+        var detected = D64DosVariantDetector.Detect(bam, tracks);
         if (detected.Candidates.Count > 1)
         {
             // Several variants fit the image equally well: refuse to guess.
@@ -120,7 +120,7 @@ public sealed class D64Writer : CbmImageWriterBase
     protected override string FormatName => "1541";
     protected override int DirTrack => DirT;
     protected override int FirstDirSector => FirstDirS;
-    protected override (int Track, int Sector) HeaderLocation => (DirT, 0);
+    protected override (int Track, int Sector) HeaderLocation => (DirT, BamSector);
     protected override int HeaderNameOffset => _offsets.Name;
     protected override int HeaderIdOffset => _offsets.Id;
 
@@ -306,9 +306,9 @@ public sealed class D64Writer : CbmImageWriterBase
             // One (T,S) pair per data sector this side-block covers.
             for (int i = 0; i < dataInBlock; i++)
             {
-                var (dt, dv) = dataRefs[firstDataIdx + i];
+                var (dt, ds) = dataRefs[firstDataIdx + i];
                 block[16 + i * 2]     = (byte)dt;
-                block[16 + i * 2 + 1] = (byte)dv;
+                block[16 + i * 2 + 1] = (byte)ds;
             }
             WriteSector(st, ss, block);
         }
@@ -316,8 +316,7 @@ public sealed class D64Writer : CbmImageWriterBase
         // Write directory entry: first data block, side-sector head, record length.
         var firstLoc = dataRefs[0];
         var sideHead = sideRefs[0];
-        var (ht, hs) = (dirT, dirS);
-        var dir = ReadSector(ht, hs);
+        var dir = ReadSector(dirT, dirS);
         int off = slot * 32;
         dir[off + 2]  = 0x84; // closed, REL
         dir[off + 3]  = (byte)firstLoc.Track;
@@ -331,7 +330,7 @@ public sealed class D64Writer : CbmImageWriterBase
         dir[off + 31] = (byte)((needed >> 8) & 0xFF);
         // Runs before the sector is written, so anything it changes in the entry is saved too.
         OnNewDirEntry(dir, off);
-        WriteSector(ht, hs, dir);
+        WriteSector(dirT, dirS, dir);
 
         return new CbmEntry(
             Petscii.ToAsciiTrimmed(writtenName),

@@ -36,16 +36,16 @@ public sealed class D71Writer : CbmImageWriterBase
         return img;
     }
 
-    public override int TrackCount => 70;
+    public override int TrackCount => D71Image.TrackCountValue;
     protected override int SectorsInTrack(int track) => D71Image.SectorsForTrack(track);
     protected override int SectorOffset(int track, int sector) => D71Image.OffsetOf(track, sector);
     protected override string FormatLabel => "D71";
     protected override string FormatName => "1571";
-    protected override int DirTrack => 18;
+    protected override int DirTrack => D71Image.DirTrack;
     protected override int FirstDirSector => FirstDir;
-    protected override (int Track, int Sector) HeaderLocation => (DirTrack, 0);
-    protected override int HeaderNameOffset => 0x90;
-    protected override int HeaderIdOffset => 0xA2;
+    protected override (int Track, int Sector) HeaderLocation => (DirTrack, Bam1S);
+    protected override int HeaderNameOffset => D71Image.BamNameOffset;
+    protected override int HeaderIdOffset => D71Image.BamIdOffset;
 
     public override void Format(byte[] diskName, byte[] diskId)
     {
@@ -66,17 +66,17 @@ public sealed class D71Writer : CbmImageWriterBase
         for (int t = 1; t <= 35; t++)
             WriteFreeBamEntry(dir1, Bam1Bitmap + (t - 1) * 4, D71Image.SectorsForTrack(t), 0x03, true);
         // The DOS version 0x41 given here matches byte 2 written above.
-        WriteNameIdBlock(dir1, 0x90, 0xA2, name, id, 0x32, 0x41);
+        WriteNameIdBlock(dir1, D71Image.BamNameOffset, D71Image.BamIdOffset, name, id, 0x32, 0x41);
         // Free counts for tracks 36-70 live in the first BAM sector.
         for (int t = 36; t <= 70; t++)
-            dir1[221 + (t - 36)] = (byte)D71Image.SectorsForTrack(t);
+            dir1[Bam1Side2Counts + (t - 36)] = (byte)D71Image.SectorsForTrack(t);
         WriteSector(DirTrack, Bam1S, dir1);
 
         // Second BAM at T53/S0: bitmaps for tracks 36-70.
-        var dir2 = new byte[256];
+        var bam2 = new byte[256];
         for (int t = 36; t <= 70; t++)
-            WriteFreeBamEntry(dir2, (t - 36) * 3, D71Image.SectorsForTrack(t), 0x03, false);
-        WriteSector(Bam2T, Bam2S, dir2);
+            WriteFreeBamEntry(bam2, (t - 36) * 3, D71Image.SectorsForTrack(t), 0x03, false);
+        WriteSector(Bam2T, Bam2S, bam2);
 
         var empty = new byte[256];
         empty[0] = 0x00;

@@ -8,8 +8,8 @@ namespace C64UManager.Core.Disk;
 /// </summary>
 public sealed class D80Writer : CbmImageWriterBase
 {
-    private const int HeaderTrack   = 39;
-    private const int HeaderSector  = 0;
+    private const int HeaderTrack   = D80Image.HeaderTrack;
+    private const int HeaderSector  = D80Image.HeaderSector;
     private const int FirstDir      = D80Image.FirstDirSector;
     private const int Bam1T         = D80Image.Bam1Track;       // 38
     private const int Bam1S         = D80Image.Bam1Sector;      // 0
@@ -94,7 +94,7 @@ public sealed class D80Writer : CbmImageWriterBase
         bam1[0] = Bam2T; bam1[1] = Bam2S;                    // BAM2 link
         bam1[2] = 0x43;                                      // 'C'
         bam1[3] = 0xFF;
-        bam1[4] = 1;                                         // first track covered
+        bam1[4] = Bam1Lo;                                    // first track covered
         // The range byte is exclusive: 51 means tracks up to 50.
         bam1[5] = Bam2Lo;                                    // last track covered + 1 = 51
         for (int t = Bam1Lo; t <= Bam1Hi; t++)
@@ -108,8 +108,7 @@ public sealed class D80Writer : CbmImageWriterBase
         bam2[0] = HeaderTrack; bam2[1] = 0x00;               // link to header (T39 S0)
         bam2[2] = 0x43; bam2[3] = 0xFF;
         bam2[4] = Bam2Lo;                                    // first track covered
-        // 0x4E is 78, one past the last track 77.
-        bam2[5] = 0x4E;                                      // last track covered + 1 = 78
+        bam2[5] = Bam2Hi + 1;                                // last track covered + 1 = 78
         for (int t = Bam2Lo; t <= Bam2Hi; t++)
         {
             WriteFreeBamEntry(bam2, Pre + (t - Bam2Lo) * BTrack, D80Image.SectorsForTrack(t));

@@ -27,8 +27,7 @@ public sealed class D81Image : ICbmImage
     internal const int HeaderDiskName        = 4;    // 16 bytes at 0x04..0x13
     internal const int HeaderDiskId          = 22;   // 22 (5 bytes: 0x16..0x1A)
     /// <summary>
-    /// Per-track BAM entries start at byte 16 of each BAM sector; the same 16 is also reused as the
-    /// disk name length.
+    /// Per-track BAM entries start at byte 16 of each BAM sector.
     /// </summary>
     internal const int BamHeaderTrackBytes   = 16;
 
@@ -77,12 +76,12 @@ public sealed class D81Image : ICbmImage
     public static D81Image Open(byte[] bytes)
     {
         bool hasErrorInfo = ProbeSize(bytes.Length);
-        var header = ReadSector(bytes, DirTrack, 0);
+        var header = ReadSector(bytes, DirTrack, HeaderSector);
         // Unlike D80, the version byte is read but never checked, so any value opens.
         byte dosVersion = header[HeaderDosVersion];
 
         // The header bytes carry the raw 16-byte name field / issue id.
-        var nameBytes = header.AsSpan(HeaderDiskName, BamHeaderTrackBytes).ToArray();
+        var nameBytes = header.AsSpan(HeaderDiskName, 16).ToArray();
         var idBytes = header.AsSpan(HeaderDiskId, 5).ToArray();
         var name = Petscii.ToAsciiTrimmed(nameBytes);
         var id   = Petscii.ToAsciiTrimmed(idBytes);

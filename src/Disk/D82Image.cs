@@ -153,7 +153,7 @@ public sealed class D82Image : ICbmImage
         {
             // Out-of-range tracks report zero sectors rather than throwing, so callers can use
             // this as a bounds check.
-            if (track is < 1 or > 154) return 0;
+            if (track is < 1 or > TrackCountValue) return 0;
             // Side two (78..154) folds onto 1..77, e.g. track 116 becomes 39 and has 29 sectors.
             int normalizedTrack = track <= 77 ? track : track - 77;
             return normalizedTrack switch
@@ -166,7 +166,7 @@ public sealed class D82Image : ICbmImage
         }
 
     /// <summary>BAM location for a given track. Returns (BAM sector on track 38, track index within that sector's range).</summary>
-    public static (int bamSector, int byteOffset) BamLocation(int track)
+    public static (int bamSector, int trackIndex) BamLocation(int track)
         {
             // Each BAM sector covers 50 tracks. Track 120 gives range 2 and index 19, which maps
             // to BAM sector 6 at byte 6 + 19×5 = 101.
@@ -176,10 +176,10 @@ public sealed class D82Image : ICbmImage
             // tracks 151..154 land there.
             int bamSectorIndex = rangeIndex switch
             {
-                0 => 0,
-                1 => 3,
-                2 => 6,
-                _ => 9
+                0 => Bam1Sector,
+                1 => Bam2Sector,
+                2 => Bam3Sector,
+                _ => Bam4Sector
             };
             // The second value is a track index within the range, not a byte offset; callers
             // multiply it by BamBytesPerTrack and add BamPreamble.
@@ -200,9 +200,9 @@ public sealed class D82Image : ICbmImage
                 // Track 39 is skipped because it holds the header/directory; track 38 holds files
                 // too, its BAM sectors' bits are clear.
                 if (track == HeaderTrack) continue; // header sector is reserved
-                (int bamSector, int byteOffset) = BamLocation(track);
+                (int bamSector, int trackIndex) = BamLocation(track);
                 byte[] sector = ReadSector(bytes, BamTrack, bamSector);
-                int offset = BamPreamble + (byteOffset * BamBytesPerTrack);
+                int offset = BamPreamble + (trackIndex * BamBytesPerTrack);
                 // Only the stored free count (the first of the five bytes) is summed; the bitmap
                 // bytes are not checked here.
                 free += sector[offset];

@@ -39,7 +39,7 @@ public sealed class DnpWriter : CbmImageWriterBase
         // A new array is all zero, so only the root link needs seeding before the constructor
         // reads it back from the header.
         var bytes = new byte[trackCount * DnpImage.BytesPerTrack];
-        bytes[DnpImage.OffsetOf(HeaderT, HeaderS)] = 1;                        // link[0]
+        bytes[DnpImage.OffsetOf(HeaderT, HeaderS)] = HeaderT;                  // link[0]
         // The first directory sector follows the header/BAM area; with 255 tracks that is S34.
         bytes[DnpImage.OffsetOf(HeaderT, HeaderS) + 1] = (byte)(DnpImage.BamSectorCount(trackCount) + 1);
         var writer = new DnpWriter(bytes);
@@ -231,7 +231,7 @@ public sealed class DnpWriter : CbmImageWriterBase
         // at format time is carried into each new directory.
         var rootHeader = ReadSector(HeaderT, HeaderS);
         WriteNameIdBlock(subHdr, DnpImage.HeaderDiskName, DnpImage.HeaderDiskId, canonName,
-            new[] { rootHeader[22], rootHeader[23] }, 0x31, 0x48);
+            new[] { rootHeader[DnpImage.HeaderDiskId], rootHeader[DnpImage.HeaderDiskId + 1] }, 0x31, 0x48);
     }
 
     private void RemoveSubdirectoryCore(int parentDirT, int parentDirS,

@@ -44,9 +44,9 @@ internal interface ICbmDiskGeometry
 
     /// <summary>
     /// Find a free sector for a new directory entry, link it from the previous sector,
-    /// and return its position and starting slot offset. Returns null if disk is full.
+    /// and return its position and starting slot. Returns null if disk is full.
     /// </summary>
-    (int track, int sector, int offset)? AllocateNewDirSector(int prevTrack, int prevSector);
+    (int track, int sector, int slot)? AllocateNewDirSector(int prevTrack, int prevSector);
 
     /// <summary>
     /// Hook for format-specific post-allocation to a new directory *entry slot*.

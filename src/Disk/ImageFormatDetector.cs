@@ -47,7 +47,7 @@ public static class ImageFormatDetector
     {
         string ext = ExtractExtension(path);
 
-        if (head.Length >= 8 && (BinaryFields.StartsWithAscii(head, "GCR-1541") || BinaryFields.StartsWithAscii(head, "GCR-1571")))
+        if (head.Length >= 8 && (BinaryFields.StartsWithAscii(head, G64Image.ExpectedSignature) || BinaryFields.StartsWithAscii(head, G64Image.ExpectedSignature1571)))
             return CbmImageFormat.G64;
 
         if (head.Length >= 12 && (BinaryFields.StartsWithAscii(head, "C64-TAPE-RAW") || BinaryFields.StartsWithAscii(head, "C16-TAPE-RAW")))
@@ -63,21 +63,21 @@ public static class ImageFormatDetector
             return CbmImageFormat.PcSidecar;
 
         // A .dnp of three tracks has a 40-track D64's size, so the DNP test runs before the D64 one.
-        if (ext == "dnp" && length >= 65536 && length % 65536 == 0 && length <= 16_711_680L) return CbmImageFormat.Dnp;
+        if (ext == "dnp" && length >= DnpImage.BytesPerTrack && length % DnpImage.BytesPerTrack == 0 && length <= DnpImage.MaxTracks * DnpImage.BytesPerTrack) return CbmImageFormat.Dnp;
 
         // Size checks run before the extension, so a correctly sized file is recognised even when
         // misnamed.
         if (IsD64Size(length))
             return CbmImageFormat.D64;
 
-        if (length is 349696 or 351062) return CbmImageFormat.D71;
-        if (length is 819200 or 822400) return CbmImageFormat.D81;
-        if (length is 533248 or 535331) return CbmImageFormat.D80;
-        if (length is 1066496 or 1070662) return CbmImageFormat.D82;
+        if (length is D71Image.DataLength or D71Image.DataLengthWithErrors) return CbmImageFormat.D71;
+        if (length is D81Image.DataLength or D81Image.DataLengthWithErrors) return CbmImageFormat.D81;
+        if (length is D80Image.DataLength or D80Image.DataLengthWithErrors) return CbmImageFormat.D80;
+        if (length is D82Image.DataLength or D82Image.DataLengthWithErrors) return CbmImageFormat.D82;
         // Nib sizes, like Dnp ones, are only multiples of a block size, too loose to trust alone,
         // so they also require the extension. The 256-byte "MNIB-1541-RAW" header is not counted.
         long nib = NibImage.TrackBytes(head, length);
-        if (ext == "nib" && nib >= 286720 && nib <= 409600 && nib % 8192 == 0) return CbmImageFormat.Nib;
+        if (ext == "nib" && nib >= NibImage.MinTrackCount * NibImage.TrackLength && nib <= NibImage.MaxTrackCount * NibImage.TrackLength && nib % NibImage.TrackLength == 0) return CbmImageFormat.Nib;
 
         return ext switch
         {
@@ -128,11 +128,11 @@ public static class ImageFormatDetector
     public static bool IsExpectedSize(CbmImageFormat format, long length) => format switch
     {
         CbmImageFormat.D64 => IsD64Size(length),
-        CbmImageFormat.D71 => length is 349696 or 351062,
-        CbmImageFormat.D81 => length is 819200 or 822400,
-        CbmImageFormat.D80 => length is 533248 or 535331,
-        CbmImageFormat.D82 => length is 1066496 or 1070662,
-        CbmImageFormat.Dnp => length >= 65536 && length % 65536 == 0 && length <= 16_711_680L,
+        CbmImageFormat.D71 => length is D71Image.DataLength or D71Image.DataLengthWithErrors,
+        CbmImageFormat.D81 => length is D81Image.DataLength or D81Image.DataLengthWithErrors,
+        CbmImageFormat.D80 => length is D80Image.DataLength or D80Image.DataLengthWithErrors,
+        CbmImageFormat.D82 => length is D82Image.DataLength or D82Image.DataLengthWithErrors,
+        CbmImageFormat.Dnp => length >= DnpImage.BytesPerTrack && length % DnpImage.BytesPerTrack == 0 && length <= DnpImage.MaxTracks * DnpImage.BytesPerTrack,
         _ => true,
     };
 
