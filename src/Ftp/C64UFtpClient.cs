@@ -99,7 +99,7 @@ public sealed class C64UFtpClient : IC64UFtpClient, IAsyncDisposable
             {
                 return await op(_client!);
             }
-            // The ASCII download cancel path (DOWNLOAD-2): the row had to be
+            // The ASCII download cancel path: the row had to be
             // stopped, so the control channel is left desynchronised (see
             // _possiblyDesynced). Don't retry or reconnect here — every target
             // downstream checks for OperationCanceledException and surfaces it as
@@ -188,7 +188,7 @@ public sealed class C64UFtpClient : IC64UFtpClient, IAsyncDisposable
                         Size: i.Size,
                         Modified: i.Modified));
                 }
-                return (IReadOnlyList<RemoteEntry>)result;
+                return result;
             }, ct);
         }
         // A 451/550 answer to a listing means the device cannot serve that drive

@@ -1,6 +1,7 @@
 #nullable enable
 using System.Globalization;
 using System.Text;
+using C64UManager.Core.Disk;
 
 namespace C64UManager.Core.Launch;
 
@@ -18,7 +19,7 @@ public static class BasicStubs
         int nameLength = petsciiName.Length;
         // Only trailing $A0 padding is stripped; an $A0 inside the name is kept and written
         // between the quotes.
-        while (nameLength > 0 && petsciiName[nameLength - 1] == 0xA0)
+        while (nameLength > 0 && petsciiName[nameLength - 1] == CbmFormatConstraints.NamePadding)
             nameLength--;
         if (nameLength == 0)
             return BootStubPrg;

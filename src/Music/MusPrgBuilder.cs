@@ -39,9 +39,7 @@ public static class MusPrgBuilder
     /// </summary>
     public static byte[] Build(ReadOnlySpan<byte> mus, ReadOnlySpan<byte> wds = default)
     {
-        var info = MusFile.Parse(mus);
-
-        return Build(mus, info, wds);
+        return Build(mus, MusFile.Parse(mus), wds);
     }
 
     /// <inheritdoc cref="Build(ReadOnlySpan{byte}, ReadOnlySpan{byte})"/>
@@ -53,14 +51,14 @@ public static class MusPrgBuilder
         var scaffold = LoadScaffold();
 
         var infoText = ComposeInfoText(info);
-        // The info area runs from $0A00 to the player at $0C00 when lyrics are empty. The 512
+        // The info area runs from $0A00 up to the lyric table at $0C00. The 512
         // limit keeps the text out of the lyric table.
         if (infoText.Length > InfoTextMax) throw new InvalidOperationException($"Info screen text ({infoText.Length} bytes) exceeds the {InfoTextMax}-byte area before the player.");
 
         var lyrics = ComposeLyricTable(wds);
 
-        var mus2 = mus[2..];
-        var prg = new byte[scaffold.Length + mus2.Length];
+        var songData = mus[2..];
+        var prg = new byte[scaffold.Length + songData.Length];
         scaffold.CopyTo(prg, 0);
         // Offsets in the file are the address minus the $0801 load address, plus 2 for the
         // load-address bytes. So $0A00 is at 0x201 and $0C00 at 0x401.
@@ -70,7 +68,7 @@ public static class MusPrgBuilder
         lyrics.CopyTo(prg, LyricsAddr - Load + 2);
         // The song is appended after the scaffold without its load address, so the scaffold length
         // sets where it lands in memory.
-        mus2.CopyTo(prg.AsSpan(scaffold.Length));
+        songData.CopyTo(prg.AsSpan(scaffold.Length));
 
         return prg;
     }

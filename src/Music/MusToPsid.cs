@@ -29,8 +29,8 @@ public static class MusToPsid
 
         // The output is the .mus with its load address kept, so the header plus the full source
         // length is exactly enough.
-        var prg = new byte[HeaderSize + mus.Length];
-        var h = prg.AsSpan(0, HeaderSize);
+        var psid = new byte[HeaderSize + mus.Length];
+        var h = psid.AsSpan(0, HeaderSize);
 
         h[0] = (byte)'P';
         h[1] = (byte)'S';
@@ -52,8 +52,8 @@ public static class MusToPsid
 
         // song data follows the header - the header's load address stays zero, so the player takes it
         // from the 2-byte load address the .mus already carries.
-        mus.CopyTo(prg.AsSpan(HeaderSize));
-        return prg;
+        mus.CopyTo(psid.AsSpan(HeaderSize));
+        return psid;
     }
 
     public static byte[] ConvertWithEmbeddedMetadata(ReadOnlySpan<byte> mus, SidClock clock = SidClock.Pal)

@@ -461,9 +461,7 @@ public sealed class C64URestClient : IC64URestClient
         => ExecuteAsync(async () =>
         {
             using var c = NewClient();
-            var qsParts = BuildQuery(query);
-            var target = path + qsParts;
-            using var req = new HttpRequestMessage(HttpMethod.Put, target);
+            using var req = new HttpRequestMessage(HttpMethod.Put, path + BuildQuery(query));
             using var resp = await c.SendAsync(req, ct).ConfigureAwait(false);
             await EnsureSuccessAsync(resp, ct).ConfigureAwait(false);
         }, ct);

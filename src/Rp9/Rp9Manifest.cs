@@ -59,10 +59,10 @@ public sealed class Rp9Manifest
         var doc = XDocument.Load(xml);
         // XDocument.Load throws on an empty or malformed stream before this point; the null root
         // check only guards a document with no element.
-        var app = doc.Root ?? throw new InvalidDataException("Empty RP9 manifest.");
+        var root = doc.Root ?? throw new InvalidDataException("Empty RP9 manifest.");
         // The root element's own name is never checked, only that it holds a namespaced
         // <application> child.
-        var appEl = app.Element(Ns + "application");
+        var appEl = root.Element(Ns + "application");
         if (appEl is null) throw new InvalidDataException("RP9 manifest has no <application>.");
 
         var desc = appEl.Element(Ns + "description");

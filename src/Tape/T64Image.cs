@@ -167,7 +167,7 @@ public sealed class T64Image
             var end = BinaryPrimitives.ReadUInt16LittleEndian(bytes.AsSpan(slotStart + 4, 2));
             // Read as signed, so an offset of 0x80000000 or more comes back negative and fails the
             // range check below.
-            var data = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(slotStart + 8, 4));
+            var dataOffset = BinaryPrimitives.ReadInt32LittleEndian(bytes.AsSpan(slotStart + 8, 4));
 
             if (kind == T64EntryKind.Free)
             {
@@ -176,9 +176,9 @@ public sealed class T64Image
 
             // A data offset equal to the file length is kept as an empty window; anything inside
             // the 64-byte header is rejected.
-            if (data < HeaderLength || data > bytes.Length)
+            if (dataOffset < HeaderLength || dataOffset > bytes.Length)
             {
-                // Empty-window entries (data == bytes.Length) are legal. Anything inside the
+                // Empty-window entries (dataOffset == bytes.Length) are legal. Anything inside the
                 // header or strictly past EOF is skipped.
                 continue;
             }
@@ -190,7 +190,7 @@ public sealed class T64Image
                 CbmType: cbm,
                 StartAddress: start,
                 EndAddress: end,
-                DataOffset: data,
+                DataOffset: dataOffset,
                 NameBytes: nameBytes));
         }
 

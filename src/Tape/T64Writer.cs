@@ -180,7 +180,7 @@ public sealed class T64Writer
         var output = new byte[directorySize + dataSize];
 
         // Header.
-        var sigBytes = System.Text.Encoding.ASCII.GetBytes("C64S tape file");
+        var sigBytes = System.Text.Encoding.ASCII.GetBytes(T64Image.CanonicalSignature);
         Array.Copy(sigBytes, output, sigBytes.Length);
         // The version written is fixed and does not carry over from an opened archive.
         BinaryPrimitives.WriteUInt16LittleEndian(output.AsSpan(0x20, 2), 0x0101); // version

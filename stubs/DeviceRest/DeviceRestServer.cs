@@ -64,7 +64,7 @@ public sealed class DeviceRestServer
         catch (DeviceError e)
         {
             status = e.Status;
-            reply = Ok(e.Message);
+            reply = Reply(e.Message);
         }
 
         var bytes = reply as byte[] ?? Encoding.UTF8.GetBytes(JsonSerializer.Serialize(reply));
@@ -106,7 +106,7 @@ public sealed class DeviceRestServer
                 [c] = new JsonObject(Category(c).Select(i => KeyValuePair.Create(i.Key, i.Value.CurrentJson()))),
             },
             ("GET", ["configs", var c, var i]) => new JsonObject { [c] = new JsonObject { [i] = Item(c, i).ToJson() } },
-            ("PUT", ["configs", var c, var i]) => Item(c, i).Set(Need(q, "value")) ? Ok() : throw new DeviceError(400, "Value not accepted"),
+            ("PUT", ["configs", var c, var i]) => Item(c, i).Set(Need(q, "value")) ? Reply() : throw new DeviceError(400, "Value not accepted"),
             ("PUT", [("configs:save_to_flash" or "configs:load_from_flash" or "configs:reset_to_default") and var a]) => Flash(a),
             ("PUT", ["files", .. var p]) when p.Length > 0 && p[^1].EndsWith(":create_d64")
                 => CreateD64(string.Join('/', p)[..^":create_d64".Length], int.Parse(q["tracks"] ?? "35"), q["diskname"]),
@@ -122,14 +122,14 @@ public sealed class DeviceRestServer
         ReadFile(image);
         drive.Image = image;
         drive.Type = type ?? Path.GetExtension(image).TrimStart('.').ToLowerInvariant();
-        return Ok();
+        return Reply();
     }
 
     private static object Remove(Drive drive)
     {
         drive.Image = null;
         drive.Type = null;
-        return Ok();
+        return Reply();
     }
 
     /// <summary>Puts a PRG into memory at its two-byte load address.</summary>
@@ -145,7 +145,7 @@ public sealed class DeviceRestServer
     {
         if (address < 0 || address + data.Length > _memory.Length) throw new DeviceError(400, "Address out of range");
         data.CopyTo(_memory, address);
-        return record ? Record("machine:writemem", $"${address:X4}", Convert.ToHexString(data)) : Ok();
+        return record ? Record("machine:writemem", $"${address:X4}", Convert.ToHexString(data)) : Reply();
     }
 
     private Dictionary<string, ConfigItem> Category(string c)
@@ -165,7 +165,7 @@ public sealed class DeviceRestServer
                 default: item.Current = item.Flash = item.Default; break;
             }
         }
-        return Ok();
+        return Reply();
     }
 
     /// <summary>Writes a blank D64 (35, 40 or 42 tracks) into an existing folder of the file tree.</summary>
@@ -182,7 +182,7 @@ public sealed class DeviceRestServer
         {
             throw new DeviceError(400, e.Message);
         }
-        return Ok();
+        return Reply();
     }
 
     private byte[] ReadFile(string devicePath)
@@ -201,10 +201,10 @@ public sealed class DeviceRestServer
     private static object Record(string action, params string[] details)
     {
         Console.WriteLine(string.Join(' ', details.Prepend(action)));
-        return Ok();
+        return Reply();
     }
 
-    private static JsonObject Ok(params string[] errors)
+    private static JsonObject Reply(params string[] errors)
         => new() { ["errors"] = new JsonArray(errors.Select(e => (JsonNode)e).ToArray()) };
 
     private sealed class Drive(int busId)
