@@ -79,7 +79,7 @@ public sealed partial class ServerAccountService : IAccountService
         HydrateFromStore();
     }
 
-    // ── ITokenProvider-ish + diagnostics ────────────────────────────
+    // ── Stored tokens + diagnostics ─────────────────────────────────
     public void HydrateFromStore()
     {
         _accessToken          = _store.Current.CachedToken;
@@ -808,7 +808,7 @@ public sealed partial class ServerAccountService : IAccountService
         StateChanged?.Invoke();
     }
 
-    // ── Upgrade checkout ─────────────────────────────────────────────
+    // ── Upgrade checkout ────────────────────────────────────────────
 
     /// <summary>
     /// Creates a checkout for the tier and returns the URL to open in the browser.
