@@ -59,7 +59,7 @@ public sealed class D82Image : ICbmImage
     public const int DirEntrySize = 32;
     public const int DirEntriesPerSector = 8;
 
-    private static readonly int[] trackOffsets = BuildTrackOffsets();
+    private static readonly int[] TrackOffsets = BuildTrackOffsets();
 
     internal readonly byte[] _bytes;
 
@@ -216,7 +216,7 @@ public sealed class D82Image : ICbmImage
                 SectorsForTrack, OffsetOf, "D82");
         }
 
-    internal static int OffsetOf(int track, int sector) => trackOffsets[track] + (sector * 256);
+    internal static int OffsetOf(int track, int sector) => TrackOffsets[track] + (sector * 256);
 
     private static int[] BuildTrackOffsets()
         {
