@@ -92,8 +92,8 @@ public sealed class D82Writer : CbmImageWriterBase
             block[5] = (byte)(end + 1);
             for (int trk = start; trk <= end; trk++)
             {
-                (int _, int trackByte) = D82Image.BamLocation(trk);
-                int offset = Pre + (trackByte * BTrack);
+                (int _, int trackIndex) = D82Image.BamLocation(trk);
+                int offset = Pre + (trackIndex * BTrack);
                 // Every track starts fully free, including 38 and 39; those two are marked used by
                 // the allocation loops at the end.
                 WriteFreeBamEntry(block, offset, D82Image.SectorsForTrack(trk), 4,
@@ -116,8 +116,8 @@ public sealed class D82Writer : CbmImageWriterBase
 
     private protected override BamPos? LocateBam(int track)
     {
-        var (sec, trackByte) = D82Image.BamLocation(track);
-        int bamOffset = Pre + (trackByte * BTrack);
+        var (sec, trackIndex) = D82Image.BamLocation(track);
+        int bamOffset = Pre + (trackIndex * BTrack);
         // The bitmap starts one byte after the free count, which sits at bamOffset. Both live in the
         // same BAM sector.
         return new BamPos(BamT, sec, bamOffset + 1, BamT, sec, bamOffset);
@@ -147,9 +147,9 @@ public sealed class D82Writer : CbmImageWriterBase
         {
             // Reserved tracks are left out, as allocation never uses them; D82Image counts track 38.
             if (trk == BamT || trk == HeaderTrack) continue;
-            (int sec, int trackByte) = D82Image.BamLocation(trk);
+            (int sec, int trackIndex) = D82Image.BamLocation(trk);
             byte[] rec = ReadSector(BamT, sec);
-            int offset = Pre + (trackByte * BTrack);
+            int offset = Pre + (trackIndex * BTrack);
             free += rec[offset];
         }
         return free;
